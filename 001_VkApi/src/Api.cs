@@ -16,7 +16,7 @@ namespace VkApi
         private UriBuilder _uriBuilder;
         public string Token;
         public string Secret;
-        private string host = "https://api.vk.com";
+        private string host = Environment.GetEnvironmentVariable("VK_HOST") ?? "https://api.vk.com";
         public Api(string token, string secret, UserAgent userAgent)
         {
             Token = token;

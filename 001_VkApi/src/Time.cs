@@ -33,7 +33,7 @@ namespace VkApi
             }
 
             string result = ss.ToString();
-            if (mm > 0)
+            if (mm > 0 || hh > 0)
                 result = mm + ":" + result;
             if (hh > 0)
                 result = hh + ":" + result;

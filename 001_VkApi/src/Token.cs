@@ -27,7 +27,8 @@ namespace VkApi
         }
 
         private HttpClient httpClient = new HttpClient();
-        private readonly string host = "https://oauth.vk.com";
+        private readonly string host = Environment.GetEnvironmentVariable("VK_HOST") ?? "https://oauth.vk.com";
+        private readonly string mHost = Environment.GetEnvironmentVariable("VK_HOST") ?? "https://m.vk.com";
         public Oauth(UserAgent userAgent)
         {
             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent.Generate());
@@ -62,7 +63,7 @@ namespace VkApi
                         htmlDocument.LoadHtml(response);
                         string hash2 = System.Web.HttpUtility.ParseQueryString(htmlDocument.DocumentNode.SelectSingleNode("//span[contains(@class,'_resend_link')]/a").Attributes["href"].Value)["hash"];
 
-                        response = httpClient.GetAsync("https://m.vk.com/login?act=authcheck_sms&hash=" + hash2).Result.Content.ReadAsStringAsync().Result;
+                        response = httpClient.GetAsync(mHost + "/login?act=authcheck_sms&hash=" + hash2).Result.Content.ReadAsStringAsync().Result;
                         string hash3 = GetHash(response);
                         throw new NeedValidationException() { ApiHash = apiHash, AuthcheckHash = hash3 };
                     }
@@ -116,14 +117,14 @@ namespace VkApi
 
         public Token AuthcheckCode(string hash, string code, string apiHash)
         {
-            HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, "https://m.vk.com/login?act=authcheck_code&hash=" + hash);
+            HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Post, mHost + "/login?act=authcheck_code&hash=" + hash);
             httpRequestMessage.Content = new FormUrlEncodedContent(new KeyValuePair<string, string>[]
             {
                     new KeyValuePair<string, string>("_ajax", "1"),
                     new KeyValuePair<string, string>("code", code),
                     new KeyValuePair<string, string>("remember", "1")
             });
-            httpRequestMessage.Headers.Referrer = new Uri("https://m.vk.com/login?act=authcheck&api_hash=" + apiHash);
+            httpRequestMessage.Headers.Referrer = new Uri(mHost + "/login?act=authcheck&api_hash=" + apiHash);
 
             var response = httpClient.SendAsync(httpRequestMessage);
             var nvc = System.Web.HttpUtility.ParseQueryString(response.Result.RequestMessage.RequestUri.Fragment.Replace("#", "?"));
