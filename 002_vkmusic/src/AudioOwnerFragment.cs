@@ -16,11 +16,10 @@ namespace vkmusic
     using Android.Support.V4.Widget;
     using Android.Support.V7.View.Menu;
     using Android.Support.V7.Widget;
-    using Android.Text;
     using Android.Views;
     using Android.Widget;
 
-    using MusicRepository;
+    using static vkmusic.MusicRepository;
 
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -1208,7 +1207,7 @@ namespace vkmusic
         public override void OnResume()
         {
             base.OnResume();
-            var navView = (NavigationView)Activity.FindViewById(Resource.Id.navView);
+            var navView = (NavigationView)Activity.FindViewById(Resource.Id.nav_view);
             navView.Menu.FindItem(owner_nav_id).SetChecked(true);
             ((Android.Support.V7.App.AppCompatActivity)Activity).SupportActionBar.Title = title;
         }

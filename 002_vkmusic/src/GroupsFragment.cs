@@ -131,11 +131,11 @@ namespace vkmusic
 
                 // The "-" prefix turns the group id into an owner id, so that AudioOwnerFragment
                 // loads the group's audio rather than a user's.
-                var AudioOwnerFragment = vkmusic.AudioOwnerFragment.newInstance(Resource.Id.nav_groups, list[position].Title,
+                var AudioOwnerFragment = vkmusic.AudioOwnerFragment.newInstance(Resource.Id.Groups, list[position].Title,
                     "-" + list[position].Id, Api.Token, Api.Secret, IdUser);
                 FragmentManager.BeginTransaction()
                 .AddToBackStack(nameof(GroupsFragment))
-                .Replace(Resource.Id.fragment_container, AudioOwnerFragment, nameof(vkmusic.AudioOwnerFragment)).Commit();
+                .Replace(Resource.Id.MainFriendFragment, AudioOwnerFragment, nameof(vkmusic.AudioOwnerFragment)).Commit();
             };
         }
 
@@ -144,7 +144,7 @@ namespace vkmusic
             base.OnResume();
             // Marks the groups entry in the navigation drawer and copies its title to the action
             // bar, so both match the screen being shown.
-            var menuItem = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.nav_groups);
+            var menuItem = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.Groups);
             menuItem.SetChecked(true);
             ((AppCompatActivity)Activity).SupportActionBar.TitleFormatted = menuItem.TitleFormatted;
         }

@@ -20,7 +20,7 @@ using Android.Support.V7.App;
 using VkApi;
 using Android.Net;
 using vkmusic.Helpers;
-using Logger = vkmusic.helpers.Logger;
+using Logger = vkmusic.Logger;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Square.OkHttp3;
@@ -539,7 +539,7 @@ namespace vkmusic
         public override void OnResume()
         {
             base.OnResume();
-            var item = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.nav_recomendations);
+            var item = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.Recomendation);
             item.SetChecked(true);
             ((AppCompatActivity)(Activity)).SupportActionBar.TitleFormatted = item.TitleFormatted;
         }
@@ -567,13 +567,13 @@ namespace vkmusic
                 // AdapterPosition is read at click time, so the index matches the row's current
                 // place in the list.
                 itemView.Click += (sender, e) => click(AdapterPosition);
-                Icon = itemView.FindViewById<ImageView>(Resource.Id.ivIcon);
-                Title = itemView.FindViewById<TextView>(Resource.Id.tvTitle);
-                Artist = itemView.FindViewById<TextView>(Resource.Id.tvArtist);
-                Duration = itemView.FindViewById<TextView>(Resource.Id.tvDuration);
-                State = itemView.FindViewById<ImageView>(Resource.Id.ivState);
-                Saved = itemView.FindViewById<ImageView>(Resource.Id.ivSaved);
-                More = itemView.FindViewById<ImageButton>(Resource.Id.ibMore);
+                Icon = itemView.FindViewById<ImageView>(Resource.Id.iv_extra);
+                Title = itemView.FindViewById<TextView>(Resource.Id.tv_title);
+                Artist = itemView.FindViewById<TextView>(Resource.Id.tv_artist);
+                Duration = itemView.FindViewById<TextView>(Resource.Id.tv_duration);
+                State = itemView.FindViewById<ImageView>(Resource.Id.track_state);
+                Saved = itemView.FindViewById<ImageView>(Resource.Id.account_downloaded);
+                More = itemView.FindViewById<ImageButton>(Resource.Id.open_more);
                 More.Click += (sender, e) => clickMore(AdapterPosition, More);
             }
         }

@@ -15,7 +15,6 @@ using Square.OkHttp3;
 using vkmusic.helpers;
 using Fragment = Android.Support.V4.App.Fragment;
 using static Android.Support.V4.Widget.SwipeRefreshLayout;
-using Java.Net;
 using System;
 using Java.Lang;
 

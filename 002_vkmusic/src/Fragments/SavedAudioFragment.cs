@@ -605,7 +605,7 @@ namespace vkmusic.Fragments
             base.OnResume();
 
             var menu = Activity.FindViewById<NavigationView>(Resource.Id.nav_view).Menu;
-            var currItem = menu.FindItem(Resource.Id.nav_saved_music);
+            var currItem = menu.FindItem(Resource.Id.DownloadedAudios);
             currItem.SetChecked(true);
             (Activity as AppCompatActivity).SupportActionBar.TitleFormatted = currItem.TitleFormatted;
         }

@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Android.OS;
+using Android.Support.Design.Widget;
+using Android.Support.V7.App;
+using Android.Views;
+
+namespace vkmusic
+{
+    /// <summary>
+    /// Lists the friends of the signed-in user and opens a friend's audio on tap; paging state,
+    /// list and adapter come from ObjectListFragment.
+    /// </summary>
+    public class FriendsFragment : ObjectListFragment
+    {
+        public static FriendsFragment newInstance(string access_token, string secret, string id_user)
+        {
+            var args = new Bundle();
+            args.PutString("access_token", access_token);
+            args.PutString("secret", secret);
+            args.PutString("id_user", id_user);
+            return new FriendsFragment { Arguments = args };
+        }
+
+        /// <summary>Runs on a worker thread started by CreateTaskGetObjects.</summary>
+        private void GetFriends(bool refresh)
+        {
+            UpdateProgressBarShow();
+            try
+            {
+                foreach (var item in Api.GetFriends(IdUser, "photo_100", 1000, OffsetObjects))
+                {
+                    if (cancellationTokenSource.IsCancellationRequested)
+                        break;
+                    list.Add(new ObjectItem
+                    {
+                        Id = item["id"].ToString(),
+                        Title = $"{item["first_name"]} {item["last_name"]}",
+                        UriIcon = item["photo_100"].ToString()
+                    });
+                }
+            }
+            catch (Exception e)
+            {
+                new Logger(Activity, e).DisplayToast();
+            }
+            finally
+            {
+                Activity?.RunOnUiThread(() =>
+                {
+                    UpdateProgressBarHide();
+                    if (cancellationTokenSource.IsCancellationRequested)
+                        return;
+                    listAdapter.NotifyDataSetChanged();
+                    if (refresh)
+                        swipeContainer.Refreshing = false;
+                });
+                OffsetObjects = list.Count;
+            }
+        }
+
+        public override Task CreateTaskGetObjects(bool refresh)
+        {
+            cancellationTokenSource = new CancellationTokenSource();
+            return Task.Factory.StartNew(() => GetFriends(refresh));
+        }
+
+        public override void OnViewCreated(View view, Bundle savedInstanceState)
+        {
+            base.OnViewCreated(view, savedInstanceState);
+
+            listAdapter.Click += (position) =>
+            {
+                if (list.Count == 0)
+                    return;
+                var audioOwnerFragment = AudioOwnerFragment.newInstance(Resource.Id.Friends, list[position].Title,
+                    list[position].Id, Api.Token, Api.Secret, IdUser);
+                FragmentManager.BeginTransaction()
+                    .AddToBackStack(nameof(FriendsFragment))
+                    .Replace(Resource.Id.MainFriendFragment, audioOwnerFragment, nameof(AudioOwnerFragment)).Commit();
+            };
+        }
+
+        public override void OnResume()
+        {
+            base.OnResume();
+            var menuItem = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.Friends);
+            menuItem.SetChecked(true);
+            ((AppCompatActivity)Activity).SupportActionBar.TitleFormatted = menuItem.TitleFormatted;
+        }
+    }
+}
