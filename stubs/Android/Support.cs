@@ -31,7 +31,7 @@ namespace Android.Support.V7.Widget
         {
             this.adapter = adapter;
             adapter.owner = this;
-            Layout();
+            RequestLayout();
         }
 
         public Adapter GetAdapter() => adapter;
@@ -56,6 +56,19 @@ namespace Android.Support.V7.Widget
             foreach (var l in scrollListeners.ToList()) l.OnScrolled(this, 0, FirstRow - old);
         }
 
+        bool layoutRequested;
+
+        internal void RequestLayout()
+        {
+            if (layoutRequested) return;
+            layoutRequested = true;
+            Device.Post(() =>
+            {
+                layoutRequested = false;
+                Layout();
+            });
+        }
+
         /// <summary>Makes and binds the holders of the rows on screen; when those rows change, the scroll listeners hear of it, as after a layout on Android.</summary>
         internal void Layout(bool notify = true)
         {
@@ -73,7 +86,7 @@ namespace Android.Support.V7.Widget
                 adapter.OnBindViewHolder(holder, position);
             }
             foreach (var h in unused) h.AdapterPosition = -1;
-            var now = (FirstRow, LastRow);
+            var now = ItemCount == 0 ? (-1, -1) : (FirstRow, LastRow);
             if (notify && now != shown)
             {
                 shown = now;
@@ -90,7 +103,8 @@ namespace Android.Support.V7.Widget
             public abstract ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType);
             public virtual int GetItemViewType(int position) => 0;
 
-            void Changed() => owner?.Layout();
+            /// <summary>As on Android, a change is laid out on the UI thread after the code that made it.</summary>
+            void Changed() => owner?.RequestLayout();
             public void NotifyDataSetChanged() => Changed();
             public void NotifyItemChanged(int position) => Changed();
             public void NotifyItemRemoved(int position) => Changed();

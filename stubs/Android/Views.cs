@@ -312,24 +312,24 @@ namespace Android.Widget
 
     public class ProgressBar : View
     {
-        public int Max { get; set; } = 100;
-        public virtual int Progress { get; set; }
+        int max = 100, progress;
+        public int Max { get => max; set => max = Math.Max(0, value); }
+        public virtual int Progress { get => progress; set => progress = Math.Clamp(value, 0, Max); }
         public override string Describe() => $"{Progress}/{Max}";
     }
 
     public class SeekBar : ProgressBar
     {
-        int progress;
         public event EventHandler<ProgressChangedEventArgs> ProgressChanged;
         public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
 
-        public override int Progress { get => progress; set => Set(value, false); }
+        public override int Progress { get => base.Progress; set => Set(value, false); }
 
         void Set(int value, bool fromUser)
         {
             value = Math.Clamp(value, 0, Max);
-            if (value == progress) return;
-            progress = value;
+            if (value == base.Progress) return;
+            base.Progress = value;
             ProgressChanged?.Invoke(this, new ProgressChangedEventArgs(this, value, fromUser));
         }
 

@@ -159,7 +159,7 @@ namespace Host
             switch (words[0])
             {
                 case "type": Find<EditText>(words[1]).Text = rest(2); break;
-                case "click" when words.Length > 2: Row(words[3], int.Parse(words[5])).ItemView.FindViewById(Id(words[1])).PerformClick(); break;
+                case "click" when words.Length > 2: Row(words[4], int.Parse(words[5])).ItemView.FindViewById(Id(words[1])).PerformClick(); break;
                 case "click": Find<View>(words[1]).PerformClick(); break;
                 case "ime": Find<TextView>(words[1]).OnEditorAction(Android.Views.InputMethods.ImeAction.Done); break;
                 case "row": Row(words[1], int.Parse(words[2])).ItemView.PerformClick(); break;
@@ -184,7 +184,7 @@ namespace Host
                 case "dialog": (Device.Dialog ?? throw new InvalidOperationException("no dialog open")).Press(words[1]); break;
                 case "seek": Find<SeekBar>(words[1]).Drag(int.Parse(words[2])); break;
                 case "select": Find<Spinner>(words[1]).SetSelection(int.Parse(words[2]), false); break;
-                case "search": Find<SearchView>("action_search").Submit(rest(1)); break;
+                case "search": ((SearchView)((AppCompatActivity)top).OptionsMenu.FindItem(Id("action_search")).ActionView).Submit(rest(1)); break;
                 case "notify":
                     Notification shown;
                     lock (Device.Notifications) shown = Device.Notifications.Values.LastOrDefault() ?? throw new InvalidOperationException("no notification");

@@ -65,11 +65,25 @@ namespace Com.Google.Android.Exoplayer2
             runningSince = DateTime.UtcNow;
         }
 
+        (bool, int) reported = (false, IPlayer.StateIdle);
+
+        /// <summary>
+        /// Listeners hear of each change of state or of PlayWhenReady on the app's thread: at once
+        /// when the change is made there, else posted to it.
+        /// </summary>
         void SetState(int newState)
         {
             state = newState;
-            bool ready = playWhenReady;
-            foreach (var l in listeners.ToList()) Device.Post(() => l.OnPlayerStateChanged(ready, newState));
+            if (Device.IsUiThread) Report();
+            else Device.Post(() => { lock (gate) Report(); });
+        }
+
+        void Report()
+        {
+            var now = (playWhenReady, state);
+            if (now == reported) return;
+            reported = now;
+            foreach (var l in listeners.ToList()) l.OnPlayerStateChanged(now.playWhenReady, now.state);
         }
 
         public bool PlayWhenReady
