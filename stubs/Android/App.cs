@@ -47,7 +47,6 @@ namespace Android.App
         public LayoutInflater LayoutInflater => new LayoutInflater(this);
         public ComponentName ComponentName => new ComponentName(GetType());
         public Android.Media.Stream VolumeControlStream { get; set; }
-        public bool IsFinishing => !Device.Activities.Contains(this);
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
@@ -120,7 +119,6 @@ namespace Android.App
     public class Notification : Java.Lang.Object
     {
         public string Title, Text;
-        public bool Ongoing;
         public List<(int icon, PendingIntent intent)> Actions = new List<(int, PendingIntent)>();
         public PendingIntent CancelIntent;
     }

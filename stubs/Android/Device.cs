@@ -40,16 +40,40 @@ namespace Android.App
 
         // ---------------- the UI thread ----------------
 
-        static BlockingCollection<Action> queue;
-        static Thread uiThread;
-        static int busy;
+        /// <summary>A UI thread and its queue; the app's actions run there one at a time.</summary>
+        sealed class Looper
+        {
+            public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+            public readonly Thread Thread;
+            public int Busy;
 
-        public static bool IsUiThread => Thread.CurrentThread == uiThread;
+            public Looper()
+            {
+                Thread = new Thread(Loop) { IsBackground = true, Name = "main" };
+                Thread.Start();
+            }
+
+            void Loop()
+            {
+                foreach (var action in Queue.GetConsumingEnumerable())
+                {
+                    try { action(); }
+                    catch (Exception e) { Show($"crash: {e.GetType().Name}: {e.Message}\n{e.StackTrace}"); }
+                    finally { Interlocked.Decrement(ref Busy); }
+                }
+            }
+        }
+
+        static Looper looper;
+
+        public static bool IsUiThread => Thread.CurrentThread == looper.Thread;
 
         public static void Post(Action action)
         {
-            Interlocked.Increment(ref busy);
-            queue.Add(action);
+            var current = looper;
+            Interlocked.Increment(ref current.Busy);
+            try { current.Queue.Add(action); }
+            catch (InvalidOperationException) { Interlocked.Decrement(ref current.Busy); }
         }
 
         /// <summary>Runs the action on the UI thread and waits for it.</summary>
@@ -59,7 +83,7 @@ namespace Android.App
             Exception error = null;
             using var done = new ManualResetEventSlim();
             Post(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
-            done.Wait();
+            if (!done.Wait(TimeSpan.FromMinutes(1))) throw new TimeoutException("the UI thread did not answer within a minute");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -71,17 +95,7 @@ namespace Android.App
         }
 
         /// <summary>True when the UI thread has nothing queued or running.</summary>
-        public static bool Idle => Volatile.Read(ref busy) == 0;
-
-        static void Loop()
-        {
-            foreach (var action in queue.GetConsumingEnumerable())
-            {
-                try { action(); }
-                catch (Exception e) { Show($"crash: {e.GetType().Name}: {e.Message}\n{e.StackTrace}"); }
-                finally { Interlocked.Decrement(ref busy); }
-            }
-        }
+        public static bool Idle => Volatile.Read(ref looper.Busy) == 0;
 
         // ---------------- installing and launching ----------------
 
@@ -104,11 +118,23 @@ namespace Android.App
             resources = null;
             Activities.Clear(); Services.Clear(); Receivers.Clear(); Notifications.Clear();
             Dialog = null; Popup = null; FocusHolder = null;
-            queue?.CompleteAdding();
-            queue = new BlockingCollection<Action>();
-            busy = 0;
-            uiThread = new Thread(Loop) { IsBackground = true, Name = "main" };
-            uiThread.Start();
+            looper?.Queue.CompleteAdding();
+            looper = new Looper();
+        }
+
+        /// <summary>Ends the app: its activities and services are destroyed.</summary>
+        public static void Stop()
+        {
+            Run(() =>
+            {
+                foreach (var activity in Enumerable.Reverse(Activities).ToList())
+                {
+                    Activities.Remove(activity);
+                    activity.PerformDestroy();
+                }
+                foreach (var service in Services.Values.ToList()) service.OnDestroy();
+                Services.Clear();
+            });
         }
 
         /// <summary>Starts an activity of the app by its class name, or the manifest's launcher activity.</summary>

@@ -24,8 +24,6 @@ namespace Java.IO
     {
         public string Path { get; }
         public File(string path) { Path = path; }
-        public File(File parent, string name) : this(System.IO.Path.Combine(parent.Path, name)) { }
-        public string AbsolutePath => System.IO.Path.GetFullPath(Path);
         public override string ToString() => Path;
     }
 

@@ -72,7 +72,7 @@ namespace Android.Support.V4.Media
 {
     public class MediaDescriptionCompat : Java.Lang.Object
     {
-        public string Title, Subtitle, Description;
+        public string Title, Description;
         public Bitmap IconBitmap;
     }
 
@@ -93,7 +93,7 @@ namespace Android.Support.V4.Media
                 var texts = new[] { MetadataKeyTitle, MetadataKeyArtist }.Select(k => values.GetValueOrDefault(k) as string).Where(t => t != null).ToList();
                 return new MediaDescriptionCompat
                 {
-                    Title = texts.ElementAtOrDefault(0), Subtitle = texts.ElementAtOrDefault(1), Description = texts.ElementAtOrDefault(2),
+                    Title = texts.ElementAtOrDefault(0), Description = texts.ElementAtOrDefault(2),
                     IconBitmap = values.GetValueOrDefault(MetadataKeyArt) as Bitmap
                 };
             }
@@ -261,7 +261,7 @@ namespace Android.Support.V4.App
             public Builder SetLargeIcon(Bitmap icon) => this;
             public Builder SetContentIntent(PendingIntent intent) => this;
             public Builder SetVisibility(int visibility) => this;
-            public Builder SetOngoing(bool ongoing) { notification.Ongoing = ongoing; return this; }
+            public Builder SetOngoing(bool ongoing) => this;
             public Builder AddAction(Action action) { notification.Actions.Add((action.Icon, action.Intent)); return this; }
             public Builder SetStyle(Style style) { notification.CancelIntent = style.CancelIntent; return this; }
             public Builder SetSmallIcon(int icon) => this;

@@ -24,9 +24,6 @@ namespace Android.Views
         public event EventHandler Click;
         IOnClickListener clickListener;
 
-        public View() { }
-        public View(Context context) { }
-
         public interface IOnClickListener
         {
             void OnClick(View v);
@@ -205,10 +202,12 @@ namespace Android.Support.V7.View.Menu
         public bool SingleChecked;
         internal Android.Support.V7.Widget.PopupMenu.IOnMenuItemClickListener ClickListener;
 
+        public void Dismiss() => Device.Popup = null;
+
         /// <summary>An item of the open popup chosen: the popup closes and its listener hears of it.</summary>
         public bool Choose(IMenuItem item)
         {
-            Device.Popup = null;
+            Dismiss();
             return ClickListener?.OnMenuItemClick(item) ?? false;
         }
 
@@ -384,11 +383,12 @@ namespace Android.Widget
         public int SelectedItemPosition { get; private set; }
         public event EventHandler<ItemSelectedEventArgs> ItemSelected;
 
+        /// <summary>As on Android, the listener hears of a new selection after the layout that follows it.</summary>
         public void SetSelection(int position, bool animate)
         {
             if (position == SelectedItemPosition) return;
             SelectedItemPosition = position;
-            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(position));
+            Device.Post(() => ItemSelected?.Invoke(this, new ItemSelectedEventArgs(position)));
         }
 
         public override string Describe() => Adapter == null ? "" : Adapter.Items[SelectedItemPosition];

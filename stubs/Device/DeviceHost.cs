@@ -21,7 +21,7 @@ using Android.Widget;
 
 namespace Host
 {
-    public class DeviceHost
+    public class DeviceHost : IDisposable
     {
         readonly List<string> events = new List<string>();
 
@@ -31,14 +31,22 @@ namespace Host
         public DeviceHost(string dataDir)
         {
             Device.Install(dataDir, typeof(vkmusic.MainActivity).Assembly);
-            Device.Shown += text =>
-            {
-                lock (events) events.Add(text);
-                Event?.Invoke(text);
-            };
+            Device.Shown += Shown;
+        }
+
+        void Shown(string text)
+        {
+            lock (events) events.Add(text);
+            Event?.Invoke(text);
         }
 
         public IReadOnlyList<string> Events { get { lock (events) return events.ToList(); } }
+
+        public void Dispose()
+        {
+            Device.Stop();
+            Device.Shown -= Shown;
+        }
 
         public void Launch(string activity = null)
         {
@@ -46,10 +54,11 @@ namespace Host
             Settle();
         }
 
-        /// <summary>Waits until the UI thread has had nothing to do for a moment.</summary>
+        /// <summary>Waits until the UI thread has had nothing to do for a moment, five seconds at most.</summary>
         static void Settle()
         {
-            for (int quiet = 0; quiet < 5; Thread.Sleep(20))
+            var until = DateTime.UtcNow.AddSeconds(5);
+            for (int quiet = 0; quiet < 5 && DateTime.UtcNow < until; Thread.Sleep(20))
                 quiet = Device.Idle ? quiet + 1 : 0;
         }
 
@@ -117,7 +126,7 @@ namespace Host
             void Add(View v)
             {
                 if (v.Visibility != ViewStates.Visible) return;
-                if (Name(v) is string n && v.Describe().Length > 0) parts.Add($"{n}={v.Describe()}");
+                if (Name(v) is string n) parts.Add(v.Describe().Length > 0 ? $"{n}={v.Describe()}" : n);
                 if (v is ViewGroup g) foreach (var c in g.Children) Add(c);
             }
             Add(view);
@@ -159,7 +168,9 @@ namespace Host
             switch (words[0])
             {
                 case "type": Find<EditText>(words[1]).Text = rest(2); break;
-                case "click" when words.Length > 2: Row(words[4], int.Parse(words[5])).ItemView.FindViewById(Id(words[1])).PerformClick(); break;
+                case "click" when words.Length > 2:
+                    (Row(words[4], int.Parse(words[5])).ItemView.FindViewById(Id(words[1])) ?? throw new ArgumentException($"no {words[1]} in the row")).PerformClick();
+                    break;
                 case "click": Find<View>(words[1]).PerformClick(); break;
                 case "ime": Find<TextView>(words[1]).OnEditorAction(Android.Views.InputMethods.ImeAction.Done); break;
                 case "row": Row(words[1], int.Parse(words[2])).ItemView.PerformClick(); break;
@@ -214,6 +225,7 @@ namespace Host
                         _ => throw new ArgumentException("no focus change " + words[1])
                     });
                     break;
+                case "back" when Device.Popup != null: Device.Popup.Dismiss(); break;
                 case "back": top.OnBackPressed(); break;
                 default: throw new ArgumentException("unknown command " + words[0]);
             }
@@ -225,9 +237,8 @@ namespace Host
             var until = DateTime.UtcNow.AddSeconds(seconds);
             do
             {
-                Settle();
                 if (Events.Any(e => e.Contains(text)) || Screen().Contains(text)) return true;
-                Thread.Sleep(100);
+                Thread.Sleep(50);
             } while (DateTime.UtcNow < until);
             return false;
         }

@@ -143,7 +143,7 @@ namespace vkmusic.Fragments
                     var random = new Random();
                     // Each row gets a fresh random key, so the order changes every time the list
                     // is reloaded.
-                    audios = db.SavedAudioTracks.OrderBy(s => random.Next()).ToList();
+                    audios = db.SavedAudioTracks.AsEnumerable().OrderBy(s => random.Next()).ToList();
                 }
                 else throw new Exception("Неизвестный режим воспроизведения");
 
