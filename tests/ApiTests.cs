@@ -85,7 +85,7 @@ namespace Tests
         {
             var api = TestServer.SignIn("anna");
             Assert.Equal("Road trip", api.GetPlaylists("1").Single()["title"].ToString());
-            Assert.Equal(new[] { "Best of the club", "Smoke Rings" }.Length, api.GetPlaylist("-10", "1").Count);
+            Assert.Equal(new[] { "Midnight Tram", "Blue Corner" }, Titles(api.GetPlaylist("-10", "1")));
             Assert.Equal(new[] { "Glass Rooms", "Garage Demo" }, Titles(api.GetPlaylist("1", "1", 2, 1)));
             Assert.Equal(12, api.GetRecommendations().Count);
             Assert.Equal(new[] { "Loud Fields", "Broken Amp" }, Titles(api.GetRecommendations(2, 4)));

@@ -112,8 +112,7 @@ namespace Android.Content
 
     public class ComponentName : Java.Lang.Object
     {
-        public Type Type { get; }
-        public ComponentName(Type type) { Type = type; }
+        public ComponentName(Type type) { }
     }
 
     public interface IServiceConnection

@@ -43,9 +43,6 @@ namespace Android.Views
         public void SetBackgroundResource(int resid) => Background = new Color(resid);
         public void Invalidate() { }
 
-        /// <summary>Shown when it and each view above it is visible.</summary>
-        public bool IsShown => Visibility == ViewStates.Visible && (Parent == null || Parent.IsShown);
-
         public virtual View FindViewById(int id) => Id == id ? this : null;
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
