@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Microsoft.Data.Sqlite;
 using Xunit;
 
@@ -10,6 +11,15 @@ namespace Tests
     [Collection("Home")]
     public class AppTests
     {
+        static object Query(Phone phone, string sql)
+        {
+            using var db = new SqliteConnection($"Filename={Path.Combine(phone.DataDir, "Documents", "vkmusic.db")}");
+            db.Open();
+            var command = db.CreateCommand();
+            command.CommandText = sql;
+            return command.ExecuteScalar();
+        }
+
         [Fact]
         public void SignInIsSavedForLaterStarts()
         {
@@ -48,13 +58,7 @@ namespace Tests
             using var phone = new Phone();
             phone.See("== LoginActivity");
             Assert.Equal(new[] { "MainActivity", "LoginActivity" }, Android.App.Device.Activities.Select(a => a.GetType().Name));
-            using (var db = new SqliteConnection($"Filename={Path.Combine(phone.DataDir, "Documents", "vkmusic.db")}"))
-            {
-                db.Open();
-                var command = db.CreateCommand();
-                command.CommandText = "SELECT COUNT(*) FROM __EFMigrationsHistory";
-                Assert.Equal(3L, command.ExecuteScalar());
-            }
+            Assert.Equal(3L, Query(phone, "SELECT COUNT(*) FROM __EFMigrationsHistory"));
             phone.Do("type editText_login anna", "type editText_password anna-pass", "click loginEnter");
             phone.See("== MainActivity");
             phone.Do("drawer");
@@ -67,6 +71,7 @@ namespace Tests
         {
             using var phone = Phone.SignedIn();
             phone.See("rows 0-9 of 12");
+            Assert.DoesNotContain("open_more", phone.Screen);
             phone.Do("scroll rvMyAudios 11");
             phone.See("row 11: iv_extra=bitmap 48x48 tv_title=\"Tape Hiss\"");
             phone.Do("refresh swipeMyAudiosContainer");
@@ -120,6 +125,10 @@ namespace Tests
             phone.Do("select spinMaxMultiplier 1");
             phone.See("rows 0-0 of 1");
             Assert.Equal(new[] { "Glass Rooms" }, Titles(phone, "listViewAudio"));
+            // A filter that no post passes ends the load: no spinner, no loading bar.
+            phone.Do("select spinMaxMultiplier 2");
+            phone.See("swipeContainer SwipeRefreshLayout\n      listViewAudio RecyclerView rows 0--1 of 0");
+            Assert.DoesNotContain("loadingProgressBar", phone.Screen);
             phone.Do("select spinMaxMultiplier 0");
             phone.See("rows 0-1 of 2");
 
@@ -141,6 +150,11 @@ namespace Tests
             phone.Do("refresh swipeContainer");
             phone.See("rows 0-3 of 4");
             Assert.Equal(new[] { "Blue Corner", "Late Set", "Smoke Rings", "Midnight Tram" }, Titles(phone, "listViewAudio"));
+            // The player bar that the first play shows has no options: the menu stays as it is.
+            phone.Do("row listViewAudio 0");
+            phone.See("player_title TextView");
+            Assert.Contains("typeLoadWay ActionMenuItemView [Источник] icon ic_albums_24", phone.Screen);
+            Assert.Contains("action_play_mode ActionMenuItemView [Порядок] icon unsample_crash_demo_shuffle__stat_notify_musicplayer", phone.Screen);
         }
 
         [Fact]
@@ -160,6 +174,12 @@ namespace Tests
             phone.See("rows 0-9 of 12");
             phone.Do("row rvRecomendations 2");
             phone.See("player_title TextView \"Ella Stone - Smoke Rings\"");
+            phone.See("/4000");
+            Thread.Sleep(300);
+            // The time played goes to the track that was playing.
+            phone.Do("row rvRecomendations 3");
+            phone.See("player_title TextView \"Ella Stone - Midnight Tram\"");
+            Assert.Equal("-10_3", Query(phone, "SELECT group_concat(Id) FROM Audios WHERE TotalPlayback > 0"));
         }
 
         [Fact]
@@ -168,12 +188,18 @@ namespace Tests
             using var phone = Phone.SignedIn();
             phone.Do("drawer", "nav Recomendation");
             phone.See("rows 0-9 of 12");
-            phone.Do("click open_more in row rvRecomendations 1", "popup miPopupSave");
-            phone.See("account_downloaded");
-            phone.Do("click open_more in row rvRecomendations 2", "popup miPopupSave");
-            phone.Do("click open_more in row rvRecomendations 1");
-            phone.See("miPopupSave (disabled)");
-            phone.Do("back", "drawer", "nav DownloadedAudios");
+            using (TestServer.HoldTracks())
+            {
+                phone.Do("click open_more in row rvRecomendations 1", "popup miPopupSave");
+                phone.See("account_downloaded");
+                phone.Do("click open_more in row rvRecomendations 2", "popup miPopupSave");
+                phone.Do("click open_more in row rvRecomendations 1");
+                phone.See("miPopupSave (disabled)");
+                phone.Do("back", "drawer", "nav DownloadedAudios");
+                phone.See("rows 0-1 of 2");
+                // Left during the downloads and opened again, it lists them once they end.
+                phone.Do("back", "drawer", "nav DownloadedAudios");
+            }
             phone.See("rows 0-1 of 2");
             // Saved rows are ordered by artist and title; the progress bars go once the downloads end.
             phone.Do("refresh swipeContainer");
@@ -206,6 +232,10 @@ namespace Tests
         public void SettingsSignOutAndInAsAnother()
         {
             using var phone = Phone.SignedIn();
+            phone.Do("drawer", "nav Groups");
+            phone.See("name=\"Lo-Fi Beats\"");
+            phone.Do("drawer", "nav Friends");
+            phone.See("name=\"Gleb Orlov\"");
             phone.Do("drawer", "nav Settings");
             phone.See("toolbar Toolbar \"Настройки\"");
             phone.Do("click buttonLogout");
@@ -213,6 +243,10 @@ namespace Tests
             phone.Do("type editText_login gleb", "type editText_password gleb-pass", "click loginEnter");
             phone.See("tv_title=\"Garage Demo\"");
             Assert.Contains("toolbar Toolbar \"Мои аудиозаписи\"", phone.Screen);
+            // Every screen after the new login is that user's.
+            phone.Do("drawer", "nav Groups");
+            phone.See("name=\"Lo-Fi Beats\"");
+            Assert.Single(phone.Rows("rvView"));
         }
 
         [Fact]
@@ -274,6 +308,9 @@ namespace Tests
             phone.Do("notify stop");
             phone.See("player_play ImageButton ic_play");
             Assert.DoesNotContain("notification 404", phone.Screen);
+            // One tap after the stop plays the track again, to its end and on to the next.
+            phone.Do("click player_play");
+            phone.See("notification 404: Midnight Tram", 10);
         }
 
         [Fact]
@@ -292,10 +329,10 @@ namespace Tests
             phone.Do("click open_more in row rvRecomendations 2", "popup miPopupSave");
             phone.Do("drawer", "nav DownloadedAudios");
             phone.See("song_name=\"Glass Rooms\"");
+            // My audios loads afresh: the added track first, each track once.
             phone.Do("drawer", "nav MyAudios");
-            phone.Do("refresh swipeMyAudiosContainer");
-            phone.See("tv_title=\"Blue Corner\"");
-            Assert.Contains("tv_title=\"Blue Corner\"", phone.Rows("rvMyAudios")[0]);
+            phone.See("rows 0-1 of 2");
+            Assert.Equal(new[] { "Blue Corner", "City Moth" }, Titles(phone, "rvMyAudios"));
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using VkApi;
 
@@ -11,6 +12,12 @@ namespace Tests
         static readonly Lazy<string> address = new Lazy<string>(() =>
         {
             var app = VkServer.Server.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            app.Use(async (context, next) =>
+            {
+                if (context.Request.Path.StartsWithSegments("/audio"))
+                    await System.Threading.Tasks.Task.Run(() => tracksFree.Wait(TimeSpan.FromSeconds(20)));
+                await next();
+            });
             app.StartAsync().Wait();
             string url = app.Urls.First();
             Environment.SetEnvironmentVariable("VK_HOST", url);
@@ -18,6 +25,20 @@ namespace Tests
         });
 
         public static string Address => address.Value;
+
+        static readonly ManualResetEventSlim tracksFree = new ManualResetEventSlim(true);
+
+        /// <summary>Holds the answers for track files until the result is disposed, so that downloads take a while.</summary>
+        public static IDisposable HoldTracks()
+        {
+            tracksFree.Reset();
+            return new Release();
+        }
+
+        sealed class Release : IDisposable
+        {
+            public void Dispose() => tracksFree.Set();
+        }
 
         public static readonly UserAgent UserAgent = new UserAgent("9", "28", "arm64-v8a", "Test", "Device", "en");
 

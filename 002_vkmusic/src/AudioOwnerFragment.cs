@@ -396,6 +396,12 @@ namespace vkmusic
                     }
                 }
             }
+
+            UpdateProgressBarHide();
+            if (refresh && !cancellationToken.IsCancellationRequested)
+            {
+                Activity?.RunOnUiThread(() => swipeContainer.Refreshing = false);
+            }
         }
 
         /// <summary>

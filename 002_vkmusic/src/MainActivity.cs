@@ -326,6 +326,7 @@ namespace vkmusic
                 // Commit writes synchronously, so the values are on disk before the fragments that
                 // read them are built.
                 editor.Commit();
+                SupportFragmentManager.PopBackStack(null, Android.Support.V4.App.FragmentManager.PopBackStackInclusive);
                 ShowDetails();
             }
             else

@@ -178,7 +178,9 @@ namespace vkmusic
 
                     try { UnregisterReceiver(becomingNoisyReceiver); } catch (System.Exception) { }
                     MediaSession.Active = false;
+                    Mp.PlayWhenReady = false;
                     Mp.Stop();
+                    currentUri = null;
 
                     MediaSession.SetPlaybackState(stateBuilder.SetState(PlaybackStateCompat.StateStopped, PlaybackStateCompat.PlaybackPositionUnknown, 1).Build());
                     RefreshNotificationAndForegroundStatus(PlaybackStateCompat.StateStopped);

@@ -248,6 +248,7 @@ namespace vkmusic
                 db.SaveChanges();
                 controllerAudioPlayer.SetVisibility(true);
                 controllerAudioPlayer.SetTitle(list[position].Artist + " - " + list[position].Title);
+                playPosition = position;
                 mps.Track = item;
                 mediaController?.GetTransportControls().Play();
                 // Marks the playing row; NotifyDataSetChanged redraws every row so the old

@@ -15,6 +15,8 @@ namespace Android.Support.V4.App
     {
         public FragmentManager SupportFragmentManager { get; }
 
+        bool menuMade;
+
         public FragmentActivity() { SupportFragmentManager = new FragmentManager(this); }
 
         public override void OnBackPressed()
@@ -26,7 +28,9 @@ namespace Android.Support.V4.App
         {
             base.PerformResume();
             foreach (var f in SupportFragmentManager.Added.ToList()) f.OnResume();
-            InvalidateOptionsMenu();
+            // The menu is made when the activity is first shown, not on every resume.
+            if (!menuMade) InvalidateOptionsMenu();
+            menuMade = true;
         }
 
         internal override void PerformDestroy()
@@ -82,6 +86,11 @@ namespace Android.Support.V4.App
         readonly FragmentActivity activity;
         internal readonly List<Fragment> Added = new List<Fragment>();
         readonly List<FragmentTransaction> backStack = new List<FragmentTransaction>();
+        // As on Android, the options menu is rebuilt after a transaction only when it added,
+        // removed, showed or hid a fragment that has options.
+        bool needMenu;
+
+        public const int PopBackStackInclusive = 1;
 
         internal FragmentManager(FragmentActivity activity) { this.activity = activity; }
 
@@ -117,23 +126,40 @@ namespace Android.Support.V4.App
             f.OnViewCreated(f.View, null);
             f.OnStart();
             if (activity.resumed) f.OnResume();
+            needMenu |= f.HasOptionsMenu && !f.IsHidden;
         }
 
         /// <summary>Takes a fragment out of its container: it loses its view, and unless kept for the back stack, is destroyed.</summary>
         internal void Remove(Fragment f, bool keep)
         {
+            needMenu |= f.HasOptionsMenu && !f.IsHidden;
             if (activity.resumed) f.OnPause();
             f.OnStop();
             if (f.View != null) ((ViewGroup)activity.FindViewById(f.containerId))?.RemoveView(f.View);
             f.OnDestroyView();
             f.View = null;
             Added.Remove(f);
-            if (!keep)
-            {
-                f.OnDestroy();
-                f.created = false;
-                f.Activity = null;
-            }
+            if (!keep) Destroy(f);
+        }
+
+        void Destroy(Fragment f)
+        {
+            f.OnDestroy();
+            f.created = false;
+            f.Activity = null;
+        }
+
+        void SetHidden(Fragment f, bool hidden)
+        {
+            f.IsHidden = hidden;
+            if (f.View != null) f.View.Visibility = hidden ? ViewStates.Gone : ViewStates.Visible;
+            needMenu |= f.HasOptionsMenu;
+        }
+
+        void InvalidateMenuIfNeeded()
+        {
+            if (needMenu) activity.InvalidateOptionsMenu();
+            needMenu = false;
         }
 
         internal void Execute(FragmentTransaction t)
@@ -148,35 +174,50 @@ namespace Android.Support.V4.App
                         break;
                     case "hide":
                     case "show":
-                        op.Fragment.IsHidden = op.Kind == "hide";
-                        if (op.Fragment.View != null) op.Fragment.View.Visibility = op.Fragment.IsHidden ? ViewStates.Gone : ViewStates.Visible;
+                        SetHidden(op.Fragment, op.Kind == "hide");
                         break;
                 }
             if (t.Name != null) backStack.Add(t);
-            activity.InvalidateOptionsMenu();
+            InvalidateMenuIfNeeded();
         }
 
-        /// <summary>Undoes the last transaction put on the back stack; false when there is none.</summary>
-        internal bool PopBackStack()
+        /// <summary>
+        /// Undoes the last `count` transactions put on the back stack as one batch: as on Android,
+        /// a fragment that a later undo in the batch takes out again gets no view back. False
+        /// when there is none.
+        /// </summary>
+        internal bool PopBackStack(int count = 1)
         {
             if (backStack.Count == 0) return false;
-            var t = backStack[backStack.Count - 1];
-            backStack.RemoveAt(backStack.Count - 1);
-            foreach (var op in Enumerable.Reverse(t.Ops))
-                switch (op.Kind)
-                {
-                    case "replace":
-                        if (Added.Contains(op.Fragment)) Remove(op.Fragment, backStack.SelectMany(b => b.Ops).Any(o => o.Removed.Contains(op.Fragment)));
-                        foreach (var f in op.Removed) Add(f, op.ContainerId, f.Tag);
-                        break;
-                    case "hide":
-                    case "show":
-                        op.Fragment.IsHidden = op.Kind != "hide";
-                        if (op.Fragment.View != null) op.Fragment.View.Visibility = op.Fragment.IsHidden ? ViewStates.Gone : ViewStates.Visible;
-                        break;
-                }
-            activity.InvalidateOptionsMenu();
+            var readd = new List<(Fragment Fragment, int ContainerId)>();
+            for (; count > 0 && backStack.Count > 0; count--)
+            {
+                var t = backStack[backStack.Count - 1];
+                backStack.RemoveAt(backStack.Count - 1);
+                foreach (var op in Enumerable.Reverse(t.Ops))
+                    switch (op.Kind)
+                    {
+                        case "replace":
+                            var kept = backStack.SelectMany(b => b.Ops).Any(o => o.Removed.Contains(op.Fragment));
+                            if (Added.Contains(op.Fragment)) Remove(op.Fragment, kept);
+                            else if (readd.RemoveAll(r => r.Fragment == op.Fragment) > 0 && !kept) Destroy(op.Fragment);
+                            readd.AddRange(op.Removed.Select(f => (f, op.ContainerId)));
+                            break;
+                        case "hide":
+                        case "show":
+                            SetHidden(op.Fragment, op.Kind != "hide");
+                            break;
+                    }
+            }
+            foreach (var r in readd) Add(r.Fragment, r.ContainerId, r.Fragment.Tag);
+            InvalidateMenuIfNeeded();
             return true;
+        }
+
+        /// <summary>Soon after, on the UI thread: with no name and PopBackStackInclusive, the whole back stack is undone.</summary>
+        public void PopBackStack(string name, int flags)
+        {
+            if (name == null && flags == PopBackStackInclusive) Device.Post(() => PopBackStack(backStack.Count));
         }
     }
 

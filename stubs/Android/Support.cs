@@ -192,12 +192,12 @@ namespace Android.Support.V7.Widget
         public void SetIconifiedByDefault(bool iconified) { }
         public void SetSearchableInfo(Android.App.SearchableInfo searchable) { }
 
-        /// <summary>A query typed and submitted.</summary>
+        /// <summary>A query typed and submitted; a blank one is not submitted.</summary>
         public void Submit(string query)
         {
             Query = query;
             listener?.OnQueryTextChange(query);
-            listener?.OnQueryTextSubmit(query);
+            if (query.Trim().Length > 0) listener?.OnQueryTextSubmit(query);
         }
 
         public override string Describe() => $"\"{Query}\"";

@@ -309,7 +309,7 @@ namespace Android.Widget
     public class ProgressBar : View
     {
         int max = 100, progress;
-        public int Max { get => max; set => max = Math.Max(0, value); }
+        public int Max { get => max; set { max = Math.Max(0, value); progress = Math.Min(progress, max); } }
         public virtual int Progress { get => progress; set => progress = Math.Clamp(value, 0, Max); }
         public override string Describe() => $"{Progress}/{Max}";
     }

@@ -302,9 +302,9 @@ namespace vkmusic.Fragments
                 cancelTokenSource.Cancel();
                 Task.Factory.StartNew(() =>
                 {
-                    // Assumes taskGetAudios is non-null. The pollers in the next loop hold the
+                    // A new screen has no load yet. The pollers in the next loop hold the
                     // shared dictionary, so the new load must not start before they have stopped.
-                    while (!taskGetAudios.IsCompleted)
+                    while (taskGetAudios != null && !taskGetAudios.IsCompleted)
                     {
                         Task.Delay(10).Wait();
                     }

@@ -227,7 +227,7 @@ namespace vkmusic.Fragments.Audios
                     }
                 }
             });
-            if (list.Count == 0 && api != null)
+            if (api != null)
                 RefreshList();
         }
 
@@ -295,6 +295,7 @@ namespace vkmusic.Fragments.Audios
                 Artist = itemView.FindViewById<TextView>(Resource.Id.tv_artist);
                 Duration = itemView.FindViewById<TextView>(Resource.Id.tv_duration);
                 Saved = itemView.FindViewById<ImageView>(Resource.Id.account_downloaded);
+                itemView.FindViewById(Resource.Id.open_more).Visibility = ViewStates.Gone;
             }
         }
 
