@@ -29,6 +29,7 @@ namespace Tests
             Assert.Equal(new[] { "2", "3", "4" }, api.GetAllFriends("1", "").Select(f => f.ToString()));
             Assert.Equal(new[] { "Jazz Club", "Rock Wall", "Lo-Fi Beats" }, api.GetGroups("1", 1).Select(g => g["name"].ToString()));
             Assert.EndsWith("/img/jazz.png", api.GetAllGroups("1", 1)[0]["photo_100"].ToString());
+            Assert.Equal(new[] { "Rock Wall", "Lo-Fi Beats" }, api.GetGroups("3", 1).Select(g => g["name"].ToString()));
         }
 
         [Fact]
@@ -67,6 +68,7 @@ namespace Tests
             Assert.Equal(new[] { "Quiet Harbor", "Harbor Lights" }, Titles(api.AudioSearch("harbor", false, false)).Where(t => t.Contains("Harbor")).ToArray());
             Assert.Empty(api.AudioSearch("quiet", false, true));
             Assert.Equal(new[] { "Quiet Harbor" }, Titles(api.AudioSearch("quiet", true, false)));
+            Assert.Equal(new[] { "Quiet Harbor", "Rain Letters" }, Titles(api.AudioSearch("t & c", false, false)));
         }
 
         [Fact]

@@ -12,8 +12,8 @@ namespace Tests
             Assert.Equal(5, Time.Convert("5"));
             Assert.Equal(3 * 3600 + 2 * 60 + 1, Time.Convert("3:02:01"));
             Assert.Equal("59", Time.Convert(59));
-            Assert.Equal("1:5", Time.Convert(65));
-            Assert.Equal("1:0:5", Time.Convert(3605));
+            Assert.Equal("1:05", Time.Convert(65));
+            Assert.Equal("1:00:05", Time.Convert(3605));
             Assert.Equal(3605, Time.Convert(Time.Convert(3605)));
         }
 

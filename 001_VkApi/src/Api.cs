@@ -39,9 +39,9 @@ namespace VkApi
 
         private JObject ProcessRequest(UriBuilder uriBuilder)
         {
+            lock (objLock)
             try
             {
-                lock (objLock)
                 {
                     {
                         int diff;
@@ -57,7 +57,7 @@ namespace VkApi
                     queryString["sig"] = signature;
                     uriBuilder.Query = queryString.ToString();
 
-                    HttpResponseMessage httpResponseMessage = _httpClient.GetAsync(HttpUtility.UrlDecode(uriBuilder.ToString())).Result;
+                    HttpResponseMessage httpResponseMessage = _httpClient.GetAsync(uriBuilder.Uri).Result;
                     if (!httpResponseMessage.IsSuccessStatusCode)
                         throw new Exception(httpResponseMessage.StatusCode.ToString());
 
@@ -189,6 +189,8 @@ namespace VkApi
             UriBuilder uriBuilder = new UriBuilder(_uriBuilder.Uri);
             uriBuilder.Path = "/method/groups.get";
             var qs = HttpUtility.ParseQueryString(uriBuilder.Query);
+            if (user_id.Length > 0)
+                qs.Add("user_id", user_id);
             qs.Add("extended", extended.ToString());
             uriBuilder.Query = qs.ToString();
             return GetAllData(uriBuilder, count, offset)["items"] as JArray;

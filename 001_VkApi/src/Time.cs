@@ -34,9 +34,9 @@ namespace VkApi
 
             string result = ss.ToString();
             if (mm > 0 || hh > 0)
-                result = mm + ":" + result;
+                result = mm + ":" + ss.ToString("00");
             if (hh > 0)
-                result = hh + ":" + result;
+                result = hh + ":" + mm.ToString("00") + ":" + ss.ToString("00");
             return result;
         }
     }

@@ -170,7 +170,7 @@ namespace VkServer
                     var friends = (data["friends"][q["user_id"].FirstOrDefault() ?? me] ?? new JArray()).Select(id => UserBy("id", id.ToString()));
                     return Page(string.IsNullOrEmpty(q["fields"]) ? friends.Select(f => f["id"]) : friends.Select(f => Profile(f, baseUrl)), q);
                 case "groups.get":
-                    var groups = (data["members"][me] ?? new JArray()).Select(id => data["groups"].First(g => g["id"].ToString() == id.ToString()));
+                    var groups = (data["members"][q["user_id"].FirstOrDefault() ?? me] ?? new JArray()).Select(id => data["groups"].First(g => g["id"].ToString() == id.ToString()));
                     return Page(q["extended"] == "1" ? groups.Select(g => (JToken)new JObject { ["id"] = g["id"], ["name"] = g["name"], ["screen_name"] = "club" + g["id"], ["photo_100"] = $"{baseUrl}/img/{g["photo"]}.png" }) : groups.Select(g => g["id"]), q);
                 case "wall.get":
                     return Page((data["walls"][owner] ?? new JArray()).Select(p => Post(p, owner, baseUrl)), q);
