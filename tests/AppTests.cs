@@ -280,8 +280,10 @@ namespace Tests
         public void PlaybackServiceFollowsFocusNoiseNotificationAndMediaKeys()
         {
             using var phone = Phone.SignedIn();
-            phone.Do("drawer", "nav Recomendation");
+            // A media key before any track has been picked has nothing to play.
+            phone.Do("media play", "drawer", "nav Recomendation");
             phone.See("rows 0-9 of 12");
+            Assert.DoesNotContain(phone.Host.Events, e => e.StartsWith("crash"));
             phone.Do("row rvRecomendations 3");
             phone.See("notification 404: Midnight Tram");
             phone.See("player_play ImageButton ic_pause");

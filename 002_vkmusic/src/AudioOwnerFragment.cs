@@ -181,10 +181,11 @@ namespace vkmusic
                     return;
                 }
 
+                // A timeout ends the load as the end of the wall does, refresh spinner included.
                 if (DateTimeOffset.Now.ToUnixTimeMilliseconds() - lastTime >= timeOut)
                 {
                     UpdateProgressBarHide();
-                    return;
+                    break;
                 }
 
                 try
@@ -357,9 +358,13 @@ namespace vkmusic
                 {
                     if (newData.Any() && !cancelTokenSource.IsCancellationRequested)
                     {
-                        // The list and the adapter are changed only on the UI thread; the
+                        // The batch goes to the UI thread as it is, and the loader goes on with a
+                        // new one. The list and the adapter are changed only on the UI thread; the
                         // cancellation check is repeated there because a refresh may have started
                         // while the callback was queued.
+                        var batch = newData;
+                        newData = new List<AudioItem>();
+                        addedCount += batch.Count;
                         Activity?.RunOnUiThread(
                             () =>
                                 {
@@ -369,10 +374,10 @@ namespace vkmusic
                                         return;
                                     }
 
-                                    if (newData.Any())
+                                    if (batch.Any())
                                     {
                                         var oldListCount = list.Count;
-                                        list.AddRange(newData);
+                                        list.AddRange(batch);
                                         if (list.Count == 0)
                                         {
                                             listAdapter.NotifyDataSetChanged();
@@ -381,10 +386,8 @@ namespace vkmusic
                                         {
                                             // Only the appended range is announced, so existing
                                             // rows keep their state and scroll position.
-                                            listAdapter.NotifyItemRangeInserted(oldListCount, newData.Count);
+                                            listAdapter.NotifyItemRangeInserted(oldListCount, batch.Count);
                                         }
-
-                                        newData.Clear();
                                     }
 
                                     if (refresh)
@@ -392,7 +395,6 @@ namespace vkmusic
                                         swipeContainer.Refreshing = false;
                                     }
                                 });
-                        addedCount += newData.Count;
                     }
                 }
             }
@@ -620,15 +622,19 @@ namespace vkmusic
 
                 VKMusicDb.Context context = new VKMusicDb.Context();
 
-                // Before switching, the playing time of the previous track, at playPosition, is
-                // added to its TotalPlayback total.
+                // Before switching, the playing time of the track the player holds is added to its
+                // TotalPlayback total; a refresh or another screen may have changed the rows since
+                // it started. A track that no list has recorded has no total.
                 if (mps.IsPlaying())
                 {
-                    var lastItem = list[playPosition];
+                    var lastItem = mps.Track;
                     var audioTrack = context.Audios.Where(a => a.Id == lastItem.IdFull).FirstOrDefault();
-                    audioTrack.TotalPlayback += mps.GetCurrentPosition();
-                    context.Entry(audioTrack).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
-                    context.SaveChanges();
+                    if (audioTrack != null)
+                    {
+                        audioTrack.TotalPlayback += mps.GetCurrentPosition();
+                        context.Entry(audioTrack).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                        context.SaveChanges();
+                    }
                 }
 
                 var item = list[position];
@@ -858,7 +864,7 @@ namespace vkmusic
                                             {
                                                 item.Icon = BitmapFactory.DecodeStream(response.Body().ByteStream());
                                                 item.Icon = helpers.BitmapHelper.GetRoundedCornerBitmap(item.Icon, 10);
-                                                var url = response.Request().Url().ToString();
+                                                var url = item.UriIcon;
                                                 // Downloads finish on OkHttp threads, so adding to
                                                 // the shared cache is locked, and an address is
                                                 // added only once.
@@ -886,6 +892,10 @@ namespace vkmusic
                                             {
                                                 Logger logger = new Logger(Activity, ex);
                                                 logger.DisplayToast(true);
+                                            }
+                                            finally
+                                            {
+                                                response.Body().Close();
                                             }
                                         },
                                     (call, e) =>
@@ -1063,16 +1073,27 @@ namespace vkmusic
                             {
                                 case Resource.Id.typeAdd:
                                     {
-                                        // A positive result is treated as success.
-                                        var response = api.AddAudio(curentItem.Id, curentItem.OwnerId);
-                                        if (response > 0)
+                                        // A positive result is treated as success. The call runs
+                                        // on a worker thread, off the UI thread.
+                                        Task.Factory.StartNew(() =>
                                         {
-                                            Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show();
-                                        }
-                                        else
-                                        {
-                                            Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show();
-                                        }
+                                            try
+                                            {
+                                                var response = api.AddAudio(curentItem.Id, curentItem.OwnerId);
+                                                if (response > 0)
+                                                {
+                                                    Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
+                                                }
+                                                else
+                                                {
+                                                    Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
+                                                }
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                                new Logger(Activity, ex).DisplayToast(true);
+                                            }
+                                        });
 
                                         return true;
                                     }

@@ -178,13 +178,13 @@ namespace vkmusic
                 // here.
                 if (e.FromUser)
                 {
-                    mps.SeekTo(e.Progress);
+                    mps?.SeekTo(e.Progress);
                 }
             };
 
             Holder.PlayerPlay.Click += (e, s) =>
             {
-                if (mps.IsPlaying())
+                if (mps?.IsPlaying() == true)
                 {
                     mediaController?.GetTransportControls().Pause();
                 }
@@ -272,8 +272,10 @@ namespace vkmusic
         public override void OnDestroy()
         {
             // Playback is stopped when the bar is destroyed, before the callback is removed and
-            // the service unbound.
+            // the service unbound; the progress timer goes with the bar.
             mediaController?.GetTransportControls().Stop();
+            timerUpdateProgress?.Cancel();
+            timerUpdateProgress = null;
             if (MediaControllerCompat.GetMediaController(Activity) != null)
             {
                 MediaControllerCompat.GetMediaController(Activity).UnregisterCallback(controllerCallback);

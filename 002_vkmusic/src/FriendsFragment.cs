@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -24,17 +25,18 @@ namespace vkmusic
             return new FriendsFragment { Arguments = args };
         }
 
-        /// <summary>Runs on a worker thread started by CreateTaskGetObjects.</summary>
-        private void GetFriends(bool refresh)
+        /// <summary>Runs on a worker thread started by CreateTaskGetObjects; the list changes on the UI thread.</summary>
+        private void GetFriends(bool refresh, CancellationToken cancellationToken)
         {
+            var newData = new List<ObjectItem>();
             UpdateProgressBarShow();
             try
             {
                 foreach (var item in Api.GetFriends(IdUser, "photo_100", 1000, OffsetObjects))
                 {
-                    if (cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                         break;
-                    list.Add(new ObjectItem
+                    newData.Add(new ObjectItem
                     {
                         Id = item["id"].ToString(),
                         Title = $"{item["first_name"]} {item["last_name"]}",
@@ -51,20 +53,22 @@ namespace vkmusic
                 Activity?.RunOnUiThread(() =>
                 {
                     UpdateProgressBarHide();
-                    if (cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                         return;
+                    list.AddRange(newData);
                     listAdapter.NotifyDataSetChanged();
                     if (refresh)
                         swipeContainer.Refreshing = false;
                 });
-                OffsetObjects = list.Count;
+                OffsetObjects += newData.Count;
             }
         }
 
         public override Task CreateTaskGetObjects(bool refresh)
         {
             cancellationTokenSource = new CancellationTokenSource();
-            return Task.Factory.StartNew(() => GetFriends(refresh));
+            var cancellationToken = cancellationTokenSource.Token;
+            return Task.Factory.StartNew(() => GetFriends(refresh, cancellationToken));
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)

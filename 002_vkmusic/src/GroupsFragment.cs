@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -41,12 +42,13 @@ namespace vkmusic
         }
 
         /// <summary>
-        /// Runs on a worker thread started by CreateTaskGetObjects, so every view change is posted
-        /// to the UI thread.
+        /// Runs on a worker thread started by CreateTaskGetObjects, so every view change, and the
+        /// list itself, is changed on the UI thread.
         /// </summary>
-        private void GetGroups(bool refresh)
+        private void GetGroups(bool refresh, CancellationToken cancellationToken)
         {
             var count = 1000;
+            var newData = new List<ObjectListFragment.ObjectItem>();
             UpdateProgressBarShow();
             try
             {
@@ -60,7 +62,7 @@ namespace vkmusic
                 }
                 // A cancel that arrives during the request drops the response instead of adding
                 // stale items to the list.
-                if (cancellationTokenSource.IsCancellationRequested)
+                if (cancellationToken.IsCancellationRequested)
                 {
                     UpdateProgressBarHide();
                     return;
@@ -72,7 +74,7 @@ namespace vkmusic
                     obj.Id = item["id"].ToString();
                     obj.Title = item["name"].ToString();
                     obj.UriIcon = item["photo_100"].ToString();
-                    list.Add(obj);
+                    newData.Add(obj);
                 }
             }
             catch (Exception e)
@@ -89,11 +91,12 @@ namespace vkmusic
                 {
                     // Cancellation and detachment are checked again here because the posted action
                     // may run after either has happened.
-                    if (cancellationTokenSource.IsCancellationRequested)
+                    if (cancellationToken.IsCancellationRequested)
                         return;
                     if (Activity == null)
                         return;
                     UpdateProgressBarHide();
+                    list.AddRange(newData);
                     if (list.Any())
                     {
                         listAdapter.NotifyDataSetChanged();
@@ -103,9 +106,9 @@ namespace vkmusic
                         swipeContainer.Refreshing = false;
                     }
                 });
-                // The next page starts after the items already held, so a second call continues
-                // where this one stopped.
-                OffsetObjects = list.Count;
+                // The next page starts after the items already held and this page's, so a second
+                // call continues where this one stopped.
+                OffsetObjects += newData.Count;
                 UpdateProgressBarHide();
 
             }
@@ -113,10 +116,10 @@ namespace vkmusic
 
         public override Task CreateTaskGetObjects(bool refresh)
         {
-            // Each load gets a fresh token; the cancellation checks in GetGroups read whichever
-            // token is current.
+            // Each load gets a fresh token, and its cancellation checks read that token only.
             cancellationTokenSource = new CancellationTokenSource();
-            return Task.Factory.StartNew(() => GetGroups(refresh));
+            var cancellationToken = cancellationTokenSource.Token;
+            return Task.Factory.StartNew(() => GetGroups(refresh, cancellationToken));
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)

@@ -182,7 +182,10 @@ namespace vkmusic
                 // existed at save time, and OnResume then finds no menu item to check.
                 curentFragment = savedInstanceState.GetInt("curent_fragment");
             }
-            ShowDetails();
+            // A recreated activity gets its fragments and back stack back from the saved state;
+            // only a fresh start builds them.
+            if (savedInstanceState == null)
+                ShowDetails();
         }
 
         /// <summary>
@@ -336,7 +339,7 @@ namespace vkmusic
             }
         }
 
-        public override void OnSaveInstanceState(Bundle outState, PersistableBundle outPersistentState)
+        protected override void OnSaveInstanceState(Bundle outState)
         {
             // Saved together with the fragment id so that OnCreate or OnRestoreInstanceState can
             // rebuild the same session without reading preferences.
@@ -348,7 +351,7 @@ namespace vkmusic
             if (SupportFragmentManager.FindFragmentById(Resource.Id.MainFriendFragment) != null)
                 outState.PutInt("curent_fragment", curentFragment);
 
-            base.OnSaveInstanceState(outState, outPersistentState);
+            base.OnSaveInstanceState(outState);
         }
 
         protected override void OnRestoreInstanceState(Bundle savedInstanceState)

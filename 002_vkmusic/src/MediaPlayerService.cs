@@ -102,6 +102,11 @@ namespace vkmusic
             {
                 OnPlayImpl = () =>
                 {
+                    // A media button can ask for play before any track has been picked; there is
+                    // nothing to play then.
+                    if (Track == null)
+                        return;
+
                     AudioManager audioManager = (AudioManager)GetSystemService(AudioService);
                     AudioFocusRequest result;
 
@@ -168,12 +173,16 @@ namespace vkmusic
                 },
                 OnStopImpl = () =>
                 {
-                    // Focus is abandoned only through the request object, so this branch runs only
-                    // on API 26+ and only after at least one play has built the request.
+                    // On API 26+ focus is abandoned through the request object, which exists only
+                    // after at least one play has built it; below 26 through the listener.
                     if ((int)Build.VERSION.SdkInt >= 26 && audioFocusRequest != null)
                     {
                         AudioManager am = (AudioManager)GetSystemService(AudioService);
                         am.AbandonAudioFocusRequest(audioFocusRequest);
+                    }
+                    else if ((int)Build.VERSION.SdkInt < 26)
+                    {
+                        ((AudioManager)GetSystemService(AudioService)).AbandonAudioFocus(audioFocusChangeListener);
                     }
 
                     try { UnregisterReceiver(becomingNoisyReceiver); } catch (System.Exception) { }
@@ -303,6 +312,7 @@ namespace vkmusic
             base.OnDestroy();
 
             Mp?.Release();
+            MediaSession?.Release();
             cacheTmp?.Release();
             cacheSaved?.Release();
         }
@@ -448,7 +458,8 @@ namespace vkmusic
             } catch (System.Exception ex)
             {
                 // Any failure while parsing or preparing is only logged. The player keeps its
-                // previous source, and currentUri may already point to the new URI.
+                // previous source; currentUri is cleared so that the next play prepares again.
+                currentUri = null;
                 Log.Debug(GetType().FullName, ex.Message);
             }
         }

@@ -57,7 +57,7 @@ namespace vkmusic
                     UpdateProgressBarHide();
                     return;
                 }
-                var db = new VKMusicDb.Context();
+                using var db = new VKMusicDb.Context();
                 foreach (JObject post in json)
                 {
 
@@ -215,17 +215,21 @@ namespace vkmusic
                 // passes this check.
                 if (position < 0 || list.Count == 0 || position > list.Count)
                     return;
-                var db = new VKMusicDb.Context();
-                // When something is playing, the seconds-played total of the previously started
-                // track (playPosition) is increased by the player's current position before
-                // switching.
+                using var db = new VKMusicDb.Context();
+                // When something is playing, the seconds-played total of the track the player
+                // holds is increased by the player's current position before switching; a refresh
+                // or another screen may have changed the rows since it started. A track that no
+                // list has recorded has no total.
                 if (mps.IsPlaying())
                 {
-                    var lastItem = list[playPosition];
+                    var lastItem = mps.Track;
                     var lastTrack = db.Audios.Where(a => a.Id == lastItem.IdFull).FirstOrDefault();
-                    lastTrack.TotalPlayback += mps.GetCurrentPosition();
-                    db.Entry(lastTrack).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
-                    db.SaveChanges();
+                    if (lastTrack != null)
+                    {
+                        lastTrack.TotalPlayback += mps.GetCurrentPosition();
+                        db.Entry(lastTrack).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
+                        db.SaveChanges();
+                    }
                 }
                 AudioItem item = list[position];
                 //иконка
@@ -386,7 +390,7 @@ namespace vkmusic
                                         {
                                             item.Icon = BitmapFactory.DecodeStream(response.Body().ByteStream());
                                             item.Icon = BitmapHelper.GetRoundedCornerBitmap(item.Icon, 10);
-                                            var url = response.Request().Url().ToString();
+                                            var url = item.UriIcon;
                                             // Cache insertions from the HTTP callback thread are
                                             // serialized, and the key is checked again because two
                                             // rows can request the same icon at once.
@@ -412,6 +416,10 @@ namespace vkmusic
                                         catch (System.Exception ex)
                                         {
                                             new Logger(Activity, ex).DisplayToast(true);
+                                        }
+                                        finally
+                                        {
+                                            response.Body().Close();
                                         }
                                     },
                                     (ICall call, IOException e) =>
@@ -484,12 +492,22 @@ namespace vkmusic
                         switch (item.ItemId)
                         {
                             case Resource.Id.miPopupAdd:
-                                // The add call runs on the UI thread in the click handler; a
+                                // The add call runs on a worker thread, off the UI thread; a
                                 // result greater than 0 counts as success.
-                                if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
-                                    Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show();
-                                else
-                                    Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show();
+                                Task.Factory.StartNew(() =>
+                                {
+                                    try
+                                    {
+                                        if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
+                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
+                                        else
+                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
+                                    }
+                                    catch (System.Exception ex)
+                                    {
+                                        new Logger(Activity, ex).DisplayToast(true);
+                                    }
+                                });
                                 return true;
                             case Resource.Id.miPopupSave:
                                 curentItem.IsSaved = true;

@@ -102,6 +102,8 @@ namespace vkmusic
             }
             finally
             {
+                // The offset moves past this page before the posted action can clear it.
+                offsetAudio += newData.Count;
                 // The list and adapter are only touched on the UI thread, because RecyclerView
                 // requires adapter notifications there.
                 Activity?.RunOnUiThread(() =>
@@ -118,8 +120,8 @@ namespace vkmusic
                         {
                             listAdapter.NotifyItemRangeInserted(start, newData.Count);
                         }
-                        // newData is cleared inside the posted action, which may run after the
-                        // offset update below.
+                        // newData is cleared inside the posted action, after the offset update
+                        // above.
                         newData.Clear();
                     }
                     if (refresh)
@@ -127,7 +129,6 @@ namespace vkmusic
                         swipeContainer.Refreshing = false;
                     }
                 });
-                offsetAudio += newData.Count;
                 UpdateProgressBarHide();
             }
         }
@@ -338,9 +339,9 @@ namespace vkmusic
                                     {
                                         item.Icon = BitmapFactory.DecodeStream(response.Body().ByteStream());
                                         item.Icon = BitmapHelper.GetRoundedCornerBitmap(item.Icon, 10);
-                                        // The cache key is the URL of the request that returned
-                                        // the image.
-                                        string url = response.Request().Url().ToString();
+                                        // The cache key is the item's icon URL, which binds look
+                                        // up.
+                                        string url = item.UriIcon;
                                         // Download callbacks run on OkHttp threads, so additions
                                         // to the shared cache are serialized.
                                         lock (this)
@@ -365,6 +366,10 @@ namespace vkmusic
                                     catch (Exception ex)
                                     {
                                         new Logger(Activity, ex).DisplayToast(true);
+                                    }
+                                    finally
+                                    {
+                                        response.Body().Close();
                                     }
                                 }, (call, e) =>
                                 {
@@ -421,14 +426,25 @@ namespace vkmusic
                         switch (item.ItemId)
                         {
                             case 2131427625:
-                                if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
+                                // The add call runs on a worker thread, off the UI thread.
+                                Task.Factory.StartNew(() =>
                                 {
-                                    Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show();
-                                }
-                                else
-                                {
-                                    Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show();
-                                }
+                                    try
+                                    {
+                                        if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
+                                        {
+                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
+                                        }
+                                        else
+                                        {
+                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
+                                        }
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        new Logger(Activity, ex).DisplayToast(true);
+                                    }
+                                });
                                 return true;
                             case 2131427626:
                                 curentItem.IsSaved = true;
@@ -455,8 +471,8 @@ namespace vkmusic
                 OnScrolledImpl = (recyclerView, dx, dy) =>
                 {
                     // Loads the next page once the last visible row is within visibleThreshold of
-                    // the end, and only when no load is running.
-                    if (layoutManager.ItemCount <= layoutManager.FindLastVisibleItemPosition() + visibleThreshold)
+                    // the end, and only when no load is running and a query has been entered.
+                    if (layoutManager.ItemCount <= layoutManager.FindLastVisibleItemPosition() + visibleThreshold && !string.IsNullOrEmpty(textSearch))
                     {
                         if (taskGetAudios == null || taskGetAudios.IsCompleted)
                         {

@@ -5,6 +5,7 @@ using Android.Views;
 using Android.Widget;
 using VkApi;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Threading;
 using Android.Support.V4.App;
@@ -39,7 +40,7 @@ namespace vkmusic {
 		protected int visibleThreshold = 10;
 		protected int OffsetObjects = 0;
 
-		Dictionary<string, Bitmap>	imgCash = new Dictionary<string, Bitmap>();
+		IDictionary<string, Bitmap>	imgCash = new ConcurrentDictionary<string, Bitmap>();
 
 
 		/// <summary>
@@ -176,10 +177,11 @@ namespace vkmusic {
 											// Callbacks run on OkHttp threads, so inserts into the
 											// shared cache are serialized; the check avoids a
 											// duplicate-key exception when two downloads of one
-											// URL finish.
+											// URL finish. The key is the row's own URL, which binds
+											// look up.
 											lock(this)
 											{											
-												url = response.Request().Url().ToString();						
+												url = item.UriIcon;						
 												if (imgCash.ContainsKey(url) == false)
 												{
 													imgCash.Add(url, item.Icon);
@@ -203,6 +205,10 @@ namespace vkmusic {
 										{
 											Logger logger = new Logger (Activity, e);
 											logger.DisplayToast (true);
+										}
+										finally
+										{
+											response.Body().Close();
 										}
 
 									},
@@ -276,6 +282,8 @@ namespace vkmusic {
 						// report nothing removed.
 						this.listAdapter.NotifyItemRangeRemoved(0, s);
 
+						// A load that a scroll started meanwhile is superseded too.
+						cancellationTokenSource.Cancel ();
 						cancellationTokenSource = new CancellationTokenSource ();
 						taskGetObjects = CreateTaskGetObjects (true);
 					});

@@ -224,8 +224,6 @@ namespace Android.OS
         public void PutInt(string key, int value) => values[key] = value;
     }
 
-    public class PersistableBundle : Java.Lang.Object { }
-
     public static class Build
     {
         public static class VERSION

@@ -37,9 +37,11 @@ namespace Android.Media
             return AudioFocusRequest.Granted;
         }
 
-        public AudioFocusRequest AbandonAudioFocusRequest(AudioFocusRequestClass request)
+        public AudioFocusRequest AbandonAudioFocusRequest(AudioFocusRequestClass request) => AbandonAudioFocus(request.Listener);
+
+        public AudioFocusRequest AbandonAudioFocus(IOnAudioFocusChangeListener listener)
         {
-            if (Device.FocusHolder == request.Listener) Device.FocusHolder = null;
+            if (Device.FocusHolder == listener) Device.FocusHolder = null;
             return AudioFocusRequest.Granted;
         }
     }
@@ -155,6 +157,13 @@ namespace Android.Support.V4.Media.Session
         }
 
         public void SetMetadata(MediaMetadataCompat metadata) => this.metadata = metadata;
+
+        /// <summary>The session's callback hears nothing more.</summary>
+        public void Release()
+        {
+            callback = null;
+            Active = false;
+        }
 
         public class Token : Java.Lang.Object { }
 

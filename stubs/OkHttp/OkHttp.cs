@@ -61,6 +61,7 @@ namespace Square.OkHttp3
         internal ResponseBody(Stream stream, long length) { this.stream = stream; ContentLength = length; }
         public long ContentLength { get; }
         public Stream ByteStream() => stream;
+        public void Close() => stream.Dispose();
     }
 
     public class Response : Java.Lang.Object

@@ -4,6 +4,7 @@ using Android.Widget;
 using System;
 using Android.OS;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using Android.Support.V7.Widget;
 using Android.Graphics;
 using VKMusicDb;
@@ -98,12 +99,12 @@ namespace vkmusic.Fragments
         /// Shared by every instance of this fragment and keyed by track id. Adding an id that is
         /// still running throws, so the cleanup in the getter must run before each Add.
         /// </summary>
-        private static Dictionary<string, Task> progressBarTasks = new Dictionary<string, Task>();
+        private static IDictionary<string, Task> progressBarTasks = new ConcurrentDictionary<string, Task>();
         /// <summary>
         /// Each read drops finished tasks first. Any() then means "some poller is still running",
         /// and a new poller for a completed id can be added again.
         /// </summary>
-        private static Dictionary<string, Task> ProgressBarTasks
+        private static IDictionary<string, Task> ProgressBarTasks
         {
             get
             {
@@ -117,6 +118,7 @@ namespace vkmusic.Fragments
         }
 
         private Task taskGetAudios;
+        private bool refreshPending;
 
         /// <summary>
         /// Runs on a worker thread. It reads the saved tracks in the current play mode, starts one
@@ -192,7 +194,7 @@ namespace vkmusic.Fragments
 
                                         // A new context on each pass, so every read sees the row
                                         // as the downloader last wrote it, not a cached entity.
-                                        var dbItem2 = new VKMusicDb.Context();
+                                        using var dbItem2 = new VKMusicDb.Context();
                                         var fd = dbItem2.SavedAudioTracks.FirstOrDefault((s) => s.Id == item.IdFull);
                                         if (fd == null)
                                         {
@@ -291,15 +293,19 @@ namespace vkmusic.Fragments
         /// <summary>
         /// When a load or pollers are still running, it cancels them, waits on a worker until all
         /// have finished, then clears and reloads on the UI thread. Otherwise it clears and reloads
-        /// at once. curPosition is reset to -1 because indices change.
+        /// at once. curPosition is reset to -1 because indices change. A refresh asked for while
+        /// a reload is already waiting is left to that reload, which reads the play mode then.
         /// </summary>
         protected override void RefreshList()
         {
             base.RefreshList();
+            if (refreshPending)
+                return;
 
             if ((taskGetAudios != null && !taskGetAudios.IsCompleted) || ProgressBarTasks.Any())
             {
                 cancelTokenSource.Cancel();
+                refreshPending = true;
                 Task.Factory.StartNew(() =>
                 {
                     // A new screen has no load yet. The pollers in the next loop hold the
@@ -318,6 +324,7 @@ namespace vkmusic.Fragments
 
                     Activity?.RunOnUiThread(() =>
                     {
+                        refreshPending = false;
                         var count = list.Count();
                         list.Clear();
                         listAdapter.NotifyItemRangeRemoved(0, count);

@@ -136,11 +136,16 @@ namespace vkmusic.Fragments.Audios
                 if (position < 0 || position >= list.Count)
                     return;
                 var db = new VKMusicDb.Context();
+                // The time played goes to the track the player holds, whichever rows a refresh or
+                // another screen has shown since.
                 if (mps.IsPlaying())
                 {
-                    var lastTrack = db.Audios.Find(list[playPosition].IdFull);
-                    lastTrack.TotalPlayback += mps.GetCurrentPosition();
-                    db.SaveChanges();
+                    var lastTrack = db.Audios.Find(mps.Track.IdFull);
+                    if (lastTrack != null)
+                    {
+                        lastTrack.TotalPlayback += mps.GetCurrentPosition();
+                        db.SaveChanges();
+                    }
                 }
                 var item = list[position];
                 if (item.IsSaved)
@@ -259,6 +264,10 @@ namespace vkmusic.Fragments.Audios
                 catch (Exception ex)
                 {
                     new Logger(Activity, ex).DisplayToast(true);
+                }
+                finally
+                {
+                    response.Body().Close();
                 }
             }, (call, e) => { });
         }
