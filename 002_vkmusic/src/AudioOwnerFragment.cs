@@ -665,8 +665,7 @@ namespace vkmusic
                 controllerAudioPlayer.SetVisibility(true);
                 controllerAudioPlayer.SetTitle(item.Artist + " - " + item.Title);
 
-                // playPosition must be set before playback starts, so the next switch credits the
-                // time to this track.
+                // The played row's position goes into the saved state.
                 playPosition = position;
 
                 if (item.UriIcon != null)
@@ -1073,28 +1072,7 @@ namespace vkmusic
                             {
                                 case Resource.Id.typeAdd:
                                     {
-                                        // A positive result is treated as success. The call runs
-                                        // on a worker thread, off the UI thread.
-                                        Task.Factory.StartNew(() =>
-                                        {
-                                            try
-                                            {
-                                                var response = api.AddAudio(curentItem.Id, curentItem.OwnerId);
-                                                if (response > 0)
-                                                {
-                                                    Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
-                                                }
-                                                else
-                                                {
-                                                    Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
-                                                }
-                                            }
-                                            catch (Exception ex)
-                                            {
-                                                new Logger(Activity, ex).DisplayToast(true);
-                                            }
-                                        });
-
+                                        AddToMyAudios(curentItem.Id, curentItem.OwnerId);
                                         return true;
                                     }
                                 case Resource.Id.typeUploadPre:

@@ -252,7 +252,6 @@ namespace vkmusic
                 db.SaveChanges();
                 controllerAudioPlayer.SetVisibility(true);
                 controllerAudioPlayer.SetTitle(list[position].Artist + " - " + list[position].Title);
-                playPosition = position;
                 mps.Track = item;
                 mediaController?.GetTransportControls().Play();
                 // Marks the playing row; NotifyDataSetChanged redraws every row so the old
@@ -492,22 +491,7 @@ namespace vkmusic
                         switch (item.ItemId)
                         {
                             case Resource.Id.miPopupAdd:
-                                // The add call runs on a worker thread, off the UI thread; a
-                                // result greater than 0 counts as success.
-                                Task.Factory.StartNew(() =>
-                                {
-                                    try
-                                    {
-                                        if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
-                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
-                                        else
-                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
-                                    }
-                                    catch (System.Exception ex)
-                                    {
-                                        new Logger(Activity, ex).DisplayToast(true);
-                                    }
-                                });
+                                AddToMyAudios(curentItem.Id, curentItem.OwnerId);
                                 return true;
                             case Resource.Id.miPopupSave:
                                 curentItem.IsSaved = true;

@@ -426,25 +426,7 @@ namespace vkmusic
                         switch (item.ItemId)
                         {
                             case 2131427625:
-                                // The add call runs on a worker thread, off the UI thread.
-                                Task.Factory.StartNew(() =>
-                                {
-                                    try
-                                    {
-                                        if (api.AddAudio(curentItem.Id, curentItem.OwnerId) > 0)
-                                        {
-                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Добавлено", ToastLength.Short).Show());
-                                        }
-                                        else
-                                        {
-                                            Activity?.RunOnUiThread(() => Toast.MakeText(Context, "Ошибка добавления", ToastLength.Short).Show());
-                                        }
-                                    }
-                                    catch (Exception ex)
-                                    {
-                                        new Logger(Activity, ex).DisplayToast(true);
-                                    }
-                                });
+                                AddToMyAudios(curentItem.Id, curentItem.OwnerId);
                                 return true;
                             case 2131427626:
                                 curentItem.IsSaved = true;

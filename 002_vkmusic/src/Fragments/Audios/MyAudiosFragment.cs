@@ -32,7 +32,6 @@ namespace vkmusic.Fragments.Audios
         private LinearLayoutManager layoutManager;
         private Task taskGetAudios;
         private int offsetAudio;
-        private int playPosition;
 
         public static MyAudiosFragment newInstance(string access_token, string secret, string id_user)
         {
@@ -119,7 +118,6 @@ namespace vkmusic.Fragments.Audios
                     listAdapter.NotifyItemRangeRemoved(0, count);
                     offsetAudio = 0;
                     curPosition = -1;
-                    playPosition = 0;
                     cancelTokenSource = new CancellationTokenSource();
                     var token = cancelTokenSource.Token;
                     taskGetAudios = Task.Factory.StartNew(() => GetMyAudios(token, true));
@@ -161,7 +159,6 @@ namespace vkmusic.Fragments.Audios
                 db.SaveChanges();
                 controllerAudioPlayer.SetVisibility(true);
                 controllerAudioPlayer.SetTitle(item.Artist + " - " + item.Title);
-                playPosition = position;
                 mps.Track = item;
                 mediaController?.GetTransportControls().Play();
                 curPosition = position;
