@@ -143,9 +143,9 @@ namespace Tests
             phone.Do("option typeLoadAlbums");
             phone.See("tv_title=\"Smoke Rings\"");
             Assert.DoesNotContain("LayoutTypeLoad", phone.Screen);
-            Assert.Contains("action_play_mode ActionMenuItemView [Порядок] icon unsample_crash_demo_repeat", phone.Screen);
+            Assert.Contains("action_play_mode ActionMenuItemView [Порядок] icon ic_repeat", phone.Screen);
             phone.Do("option action_play_mode");
-            phone.See("icon unsample_crash_demo_shuffle__stat_notify_musicplayer");
+            phone.See("icon ic_shuffle");
             phone.See("rows 0-3 of 4");
             phone.Do("refresh swipeContainer");
             phone.See("rows 0-3 of 4");
@@ -154,7 +154,7 @@ namespace Tests
             phone.Do("row listViewAudio 0");
             phone.See("player_title TextView");
             Assert.Contains("typeLoadWay ActionMenuItemView [Источник] icon ic_albums_24", phone.Screen);
-            Assert.Contains("action_play_mode ActionMenuItemView [Порядок] icon unsample_crash_demo_shuffle__stat_notify_musicplayer", phone.Screen);
+            Assert.Contains("action_play_mode ActionMenuItemView [Порядок] icon ic_shuffle", phone.Screen);
         }
 
         [Fact]

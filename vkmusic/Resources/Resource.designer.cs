@@ -37,8 +37,8 @@ namespace vkmusic
             public const int ic_remove_circle_outline_blue_48dp = 2130837516;
             public const int ic_repeat_black_24dp = 2130837517;
             public const int ic_save_24 = 2130837637;
-            public const int unsample_crash_demo_repeat__stat_notify_musicplayer_2 = 2130837518;
-            public const int unsample_crash_demo_shuffle__stat_notify_musicplayer = 2130837519;
+            public const int ic_repeat = 2130837518;
+            public const int ic_shuffle = 2130837519;
         }
 
         public partial class Id
@@ -139,7 +139,6 @@ namespace vkmusic
             public const int object_item = 2130968586;
             public const int play_audio_fragment_list_layout = 2130968587;
             public const int play_audio_list_item = 2130968588;
-            public const int super_simple_spinner_dropdown_item = 2130968589;
             public const int support_simple_spinner_dropdown_item = 2130968590;
         }
 

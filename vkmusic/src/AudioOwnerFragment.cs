@@ -988,7 +988,7 @@ namespace vkmusic
                 Resource.Array.MaxMultiplierLikes,
                 Resource.Layout.support_simple_spinner_dropdown_item);
 
-            spinnerAdapterMaxMultiplier.SetDropDownViewResource(Resource.Layout.super_simple_spinner_dropdown_item);
+            spinnerAdapterMaxMultiplier.SetDropDownViewResource(Resource.Layout.support_simple_spinner_dropdown_item);
             spinnerMaxMultiplier.Adapter = spinnerAdapterMaxMultiplier;
 
             // Spinner positions 1, 2 and 3 multiply the seek bar value by 10, 100 and 1000, so
@@ -1171,12 +1171,12 @@ namespace vkmusic
                     if (playMode == PlayMode.Repeat)
                     {
                         playMode = PlayMode.Shuffle;
-                        item.SetIcon(Resource.Drawable.unsample_crash_demo_shuffle__stat_notify_musicplayer);
+                        item.SetIcon(Resource.Drawable.ic_shuffle);
                     }
                     else if (playMode == PlayMode.Shuffle)
                     {
                         playMode = PlayMode.Repeat;
-                        item.SetIcon(Resource.Drawable.unsample_crash_demo_repeat__stat_notify_musicplayer_2);
+                        item.SetIcon(Resource.Drawable.ic_repeat);
                     }
                     break;
                 default:
