@@ -344,7 +344,7 @@ namespace vkmusic
                 {
                     // User password has changed
                     Intent intent = new Intent(Activity, typeof(LoginActivity));
-                    StartActivityForResult(intent, 1);
+                    StartActivityForResult(intent, (int)Activities.LoginActivityId);
                     break;
                 }
                 catch (Exception ex)
@@ -487,7 +487,7 @@ namespace vkmusic
             {
                 // User password has changed
                 Intent intent = new Intent(Activity, typeof(LoginActivity));
-                StartActivityForResult(intent, 1);
+                StartActivityForResult(intent, (int)Activities.LoginActivityId);
             }
             catch (Exception ex)
             {

@@ -112,7 +112,7 @@ namespace vkmusic
                 if (access_token.Length == 0 || secret.Length == 0 || id_user.Length == 0)
                 {
                     Intent intent = new Intent(this, typeof(LoginActivity));
-                    StartActivityForResult(intent, 1);
+                    StartActivityForResult(intent, (int)Activities.LoginActivityId);
                     return;
                 }
                 else//авторизация завершена
@@ -335,7 +335,7 @@ namespace vkmusic
             else
             {
                 Intent intent = new Intent(this, typeof(LoginActivity));
-                StartActivityForResult(intent, 1);
+                StartActivityForResult(intent, (int)Activities.LoginActivityId);
             }
         }
 

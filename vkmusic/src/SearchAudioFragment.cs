@@ -93,7 +93,7 @@ namespace vkmusic
                 // A failed authorization sends the user to the login screen; whatever was parsed
                 // before the failure is still appended in finally.
                 Intent intent = new Intent(Activity, typeof(LoginActivity));
-                StartActivityForResult(intent, 1);
+                StartActivityForResult(intent, (int)Activities.LoginActivityId);
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ namespace vkmusic
                 }
                 else
                 {
-                    controllerAudioPlayer.Holder.PlayerSave.SetImageResource(2130837637);
+                    controllerAudioPlayer.Holder.PlayerSave.SetImageResource(Resource.Drawable.ic_save_24);
                     controllerAudioPlayer.Holder.PlayerSave.Visibility = ViewStates.Visible;
                 }
                 controllerAudioPlayer.SetVisibility(true);
@@ -237,7 +237,7 @@ namespace vkmusic
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            inflater = (LayoutInflater)Activity.GetSystemService("layout_inflater");
+            inflater = (LayoutInflater)Activity.GetSystemService(Context.LayoutInflaterService);
             RetainInstance = true;
             HasOptionsMenu = true;
             Bundle bundle;
@@ -260,13 +260,13 @@ namespace vkmusic
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
-            return inflater.Inflate(2130968634, container, false);
+            return inflater.Inflate(Resource.Layout.fragment_search_audio, container, false);
         }
 
         public override void OnViewCreated(View view, Bundle savedInstanceState)
         {
             base.OnViewCreated(view, savedInstanceState);
-            swipeContainer = (SwipeRefreshLayout)Activity.FindViewById(2131427569);
+            swipeContainer = (SwipeRefreshLayout)Activity.FindViewById(Resource.Id.swipeSearchContainer);
             swipeContainer.Refresh += (s, args) =>
             {
                 RefreshList();
@@ -291,7 +291,7 @@ namespace vkmusic
                 }
             });
 
-            listView = (RecyclerView)Activity.FindViewById(2131427570);
+            listView = (RecyclerView)Activity.FindViewById(Resource.Id.rvSearch);
             listView.HasFixedSize = true;
             layoutManager = new LinearLayoutManager(Activity);
             listView.SetLayoutManager(layoutManager);
@@ -300,7 +300,7 @@ namespace vkmusic
             {
                 OnCreateViewHolderImpl = (parent, viewType) =>
                 {
-                    return new ViewHolder(LayoutInflater.From(Activity).Inflate(2130968640, parent, false), listAdapter.Click, listAdapter.ClickMore);
+                    return new ViewHolder(LayoutInflater.From(Activity).Inflate(Resource.Layout.item_audio, parent, false), listAdapter.Click, listAdapter.ClickMore);
                 },
                 OnBindViewHolderImpl = (holder, position) =>
                 {
@@ -311,7 +311,7 @@ namespace vkmusic
                         // is reset to transparent because views are recycled.
                         if (position == curPosition)
                         {
-                            holder.ItemView.SetBackgroundColor(new Color(ContextCompat.GetColor(Activity, 2131492944)));
+                            holder.ItemView.SetBackgroundColor(new Color(ContextCompat.GetColor(Activity, Resource.Color.colorAccent)));
                         }
                         else
                         {
@@ -410,14 +410,14 @@ namespace vkmusic
             listAdapter.ClickMore += (position, v) =>
             {
                 Android.Support.V7.Widget.PopupMenu popup = new Android.Support.V7.Widget.PopupMenu(Activity, v);
-                popup.Inflate(2131689473);
+                popup.Inflate(Resource.Menu.audio_popup_menu);
                 // The item is captured when the menu opens, so the actions apply to the row that
                 // was tapped.
                 AudioItem curentItem = list[position];
                 if (curentItem.IsSaved)
                 {
                     // Saving to the device is disabled for tracks already saved.
-                    popup.Menu.FindItem(2131427626).SetEnabled(false);
+                    popup.Menu.FindItem(Resource.Id.miPopupSave).SetEnabled(false);
                 }
                 popup.SetOnMenuItemClickListener(new ListnerHelper.OnMenuItemClickListener
                 {
@@ -425,15 +425,15 @@ namespace vkmusic
                     {
                         switch (item.ItemId)
                         {
-                            case 2131427625:
+                            case Resource.Id.miPopupAdd:
                                 AddToMyAudios(curentItem.Id, curentItem.OwnerId);
                                 return true;
-                            case 2131427626:
+                            case Resource.Id.miPopupSave:
                                 curentItem.IsSaved = true;
                                 listAdapter.NotifyItemChanged(position);
                                 SaveTrack(curentItem);
                                 return true;
-                            case 2131427627:
+                            case Resource.Id.miPopupSaveMemory:
                                 SaveToMemoryCheck(curentItem);
                                 return true;
                             default:
@@ -472,17 +472,17 @@ namespace vkmusic
         public override void OnResume()
         {
             base.OnResume();
-            IMenuItem menuItem = ((NavigationView)Activity.FindViewById(2131427506)).Menu.FindItem(2131427621);
+            IMenuItem menuItem = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.SearchAudio);
             menuItem.SetChecked(true);
             ((AppCompatActivity)Activity).SupportActionBar.TitleFormatted = menuItem.TitleFormatted;
         }
 
         public override void OnCreateOptionsMenu(IMenu menu, MenuInflater inflater)
         {
-            inflater.Inflate(2131689478, menu);
-            IMenuItem searchItem = menu.FindItem(2131427635);
+            inflater.Inflate(Resource.Menu.menu_search, menu);
+            IMenuItem searchItem = menu.FindItem(Resource.Id.action_search);
             Android.Support.V7.Widget.SearchView searchView = (Android.Support.V7.Widget.SearchView)searchItem.ActionView;
-            Android.App.SearchManager searchManager = (Android.App.SearchManager)Activity.GetSystemService("search");
+            Android.App.SearchManager searchManager = (Android.App.SearchManager)Activity.GetSystemService(Context.SearchService);
             if (searchManager != null)
             {
                 searchView.SetSearchableInfo(searchManager.GetSearchableInfo(Activity.ComponentName));
@@ -500,7 +500,7 @@ namespace vkmusic
                     // page.
                     textSearch = query;
                     RefreshList();
-                    ((InputMethodManager)Activity.ApplicationContext.GetSystemService("input_method")).HideSoftInputFromWindow(searchView.WindowToken, HideSoftInputFlags.None);
+                    ((InputMethodManager)Activity.ApplicationContext.GetSystemService(Context.InputMethodService)).HideSoftInputFromWindow(searchView.WindowToken, HideSoftInputFlags.None);
                     return true;
                 }
             });
@@ -542,12 +542,12 @@ namespace vkmusic
                     // insertions and removals.
                     click.Invoke(AdapterPosition);
                 };
-                Icon = (ImageView)itemView.FindViewById(2131427576);
-                Title = (TextView)itemView.FindViewById(2131427516);
-                Artist = (TextView)itemView.FindViewById(2131427517);
-                Duration = (TextView)itemView.FindViewById(2131427520);
-                Saved = (ImageView)itemView.FindViewById(2131427519);
-                More = (ImageButton)itemView.FindViewById(2131427521);
+                Icon = (ImageView)itemView.FindViewById(Resource.Id.iv_extra);
+                Title = (TextView)itemView.FindViewById(Resource.Id.tv_title);
+                Artist = (TextView)itemView.FindViewById(Resource.Id.tv_artist);
+                Duration = (TextView)itemView.FindViewById(Resource.Id.tv_duration);
+                Saved = (ImageView)itemView.FindViewById(Resource.Id.account_downloaded);
+                More = (ImageButton)itemView.FindViewById(Resource.Id.open_more);
                 More.Click += (sender, e) =>
                 {
                     clickMore.Invoke(AdapterPosition, More);
