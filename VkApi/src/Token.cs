@@ -34,10 +34,10 @@ namespace VkApi
             httpClient.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", userAgent.Generate());
         }
 
-        private string GetHash(string htmpPage)
+        private string GetHash(string htmlPage)
         {
             HtmlDocument htmlDocument = new HtmlDocument();
-            htmlDocument.LoadHtml(htmpPage);
+            htmlDocument.LoadHtml(htmlPage);
 
             return System.Web.HttpUtility.ParseQueryString(htmlDocument.DocumentNode.SelectSingleNode("//body//form").Attributes["action"].Value)["hash"];
         }
@@ -61,11 +61,11 @@ namespace VkApi
 
                         HtmlAgilityPack.HtmlDocument htmlDocument = new HtmlAgilityPack.HtmlDocument();
                         htmlDocument.LoadHtml(response);
-                        string hash2 = System.Web.HttpUtility.ParseQueryString(htmlDocument.DocumentNode.SelectSingleNode("//span[contains(@class,'_resend_link')]/a").Attributes["href"].Value)["hash"];
+                        string resendHash = System.Web.HttpUtility.ParseQueryString(htmlDocument.DocumentNode.SelectSingleNode("//span[contains(@class,'_resend_link')]/a").Attributes["href"].Value)["hash"];
 
-                        response = httpClient.GetAsync(mHost + "/login?act=authcheck_sms&hash=" + hash2).Result.Content.ReadAsStringAsync().Result;
-                        string hash3 = GetHash(response);
-                        throw new NeedValidationException() { ApiHash = apiHash, AuthcheckHash = hash3 };
+                        response = httpClient.GetAsync(mHost + "/login?act=authcheck_sms&hash=" + resendHash).Result.Content.ReadAsStringAsync().Result;
+                        string authcheckHash = GetHash(response);
+                        throw new NeedValidationException() { ApiHash = apiHash, AuthcheckHash = authcheckHash };
                     }
                     else if (type.Equals("2fa_sms"))
                     {

@@ -116,16 +116,16 @@ namespace vkmusic
                         // A track already in the database counts as seen and keeps its played
                         // flag. Otherwise a row is added at once, so the same track counts as seen
                         // on the next load.
-                        var try1 = context.Audios.Where(x => x.Id == newItem.IdFull).FirstOrDefault();
-                        if (try1 != null)
+                        var ourItem = context.Audios.Where(x => x.Id == newItem.IdFull).FirstOrDefault();
+                        if (ourItem != null)
                         {
                             newItem.IsView = true;
-                            newItem.IsPlay = try1.IsPlay;
+                            newItem.IsPlay = ourItem.IsPlay;
                         }
                         else
                         {
-                            try1 = new Audio { Id = newItem.IdFull, UriTrack = newItem.UriTrack, IsPlay = false, TotalPlayback = 0 };
-                            context.Audios.Add(try1);
+                            ourItem = new Audio { Id = newItem.IdFull, UriTrack = newItem.UriTrack, IsPlay = false, TotalPlayback = 0 };
+                            context.Audios.Add(ourItem);
                             context.SaveChanges();
                         }
 
@@ -142,10 +142,10 @@ namespace vkmusic
                         JObject jsonPhoto = (JObject)item["photo"];
                         foreach (var size in jsonPhoto["sizes"])
                         {
-                            var thIcon = size["width"].Value<int>();
+                            var width = size["width"].Value<int>();
                             // Only the 130-pixel-wide size is used; if a photo has no size of that
                             // width, the icon from an earlier photo, or none, stays in effect.
-                            if (thIcon == 130)
+                            if (width == 130)
                             {
                                 uriIconAttach = size["url"].ToString();
                                 break;
@@ -168,7 +168,7 @@ namespace vkmusic
             List<AudioItem> newData = new List<AudioItem>();
             int timeOut = 60000;
             int addedCount = 0;
-            int lastAddedCount = 0;
+            int likesCount = 0;
             long lastTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
 
             UpdateProgressBarShow();
@@ -207,12 +207,12 @@ namespace vkmusic
 
                         try
                         {
-                            lastAddedCount = item["likes"]["count"].Value<int>();
+                            likesCount = item["likes"]["count"].Value<int>();
 
                             // The like filter applies to posts only in Posts mode; in
                             // WallAndComments mode post audio is taken regardless of likes, and
                             // only comments are filtered.
-                            if (objectMode == ObjectMode.Posts && lastAddedCount < minLikes)
+                            if (objectMode == ObjectMode.Posts && likesCount < minLikes)
                             {
                                 offset++;
                                 continue;
@@ -296,9 +296,9 @@ namespace vkmusic
                                     offsetComment++;
                                     continue;
                                 }
-                                lastAddedCount = jsonComment["likes"]["count"].Value<int>();
+                                likesCount = jsonComment["likes"]["count"].Value<int>();
 
-                                if (lastAddedCount < minLikes)
+                                if (likesCount < minLikes)
                                 {
                                     offsetComment++;
                                     continue;

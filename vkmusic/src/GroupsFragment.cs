@@ -134,11 +134,11 @@ namespace vkmusic
 
                 // The "-" prefix turns the group id into an owner id, so that AudioOwnerFragment
                 // loads the group's audio rather than a user's.
-                var AudioOwnerFragment = vkmusic.AudioOwnerFragment.newInstance(Resource.Id.Groups, list[position].Title,
+                var audioOwnerFragment = AudioOwnerFragment.newInstance(Resource.Id.Groups, list[position].Title,
                     "-" + list[position].Id, Api.Token, Api.Secret, IdUser);
                 FragmentManager.BeginTransaction()
                 .AddToBackStack(nameof(GroupsFragment))
-                .Replace(Resource.Id.MainFriendFragment, AudioOwnerFragment, nameof(vkmusic.AudioOwnerFragment)).Commit();
+                .Replace(Resource.Id.MainFriendFragment, audioOwnerFragment, nameof(AudioOwnerFragment)).Commit();
             };
         }
 

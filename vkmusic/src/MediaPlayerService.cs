@@ -419,19 +419,18 @@ namespace vkmusic
                     IsPrepareListner = false;
                     currentUri = newUri;
                     DataSpec dataSpec = new DataSpec(newUri);
-                    CacheUtil.CachingCounters lsaved = new CacheUtil.CachingCounters();
-                    CacheUtil.CachingCounters ltmp = new CacheUtil.CachingCounters();
+                    CacheUtil.CachingCounters countersTmp = new CacheUtil.CachingCounters();
+                    CacheUtil.CachingCounters countersSaved = new CacheUtil.CachingCounters();
                     // GetCached only counts bytes already present for this DataSpec. Nothing is
                     // downloaded here. A URI with no cached data leaves AlreadyCachedBytes at 0.
-                    CacheUtil.GetCached(dataSpec, cacheTmp, lsaved);
-                    CacheUtil.GetCached(dataSpec, cacheSaved, ltmp);
+                    CacheUtil.GetCached(dataSpec, cacheTmp, countersTmp);
+                    CacheUtil.GetCached(dataSpec, cacheSaved, countersSaved);
 
                     CacheDataSourceFactory cacheDataSourceFactory;
                     // The saved cache is read only when it already holds some bytes of this URI
                     // and at least as many as the temporary cache. Otherwise the temporary cache
-                    // is used, so new downloads land in the evicting cache. Note that ltmp is
-                    // filled from cacheSaved and lsaved from cacheTmp.
-                    if ((ltmp.AlreadyCachedBytes == 0 ) || (ltmp.AlreadyCachedBytes < lsaved.AlreadyCachedBytes))
+                    // is used, so new downloads land in the evicting cache.
+                    if ((countersSaved.AlreadyCachedBytes == 0 ) || (countersSaved.AlreadyCachedBytes < countersTmp.AlreadyCachedBytes))
                     {
                         // FlagBlockOnCache makes a reader wait when another reader holds the same
                         // cache span, rather than bypass the cache. FlagIgnoreCacheOnError falls

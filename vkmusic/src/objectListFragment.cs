@@ -193,10 +193,10 @@ namespace vkmusic {
 													// The row may have scrolled off or been reused since
 													// binding; a null holder means it is off screen and
 													// the cached icon is used on its next bind.
-													ViewHolder holder0 = (ViewHolder)listView.FindViewHolderForAdapterPosition(position);
-													if (holder0 != null)
+													ViewHolder viewHolder = (ViewHolder)listView.FindViewHolderForAdapterPosition(position);
+													if (viewHolder != null)
 													{		
-														holder0.Icon.SetImageBitmap(item.Icon);
+														viewHolder.Icon.SetImageBitmap(item.Icon);
 													}						
 												});
 

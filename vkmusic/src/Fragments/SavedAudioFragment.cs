@@ -194,16 +194,16 @@ namespace vkmusic.Fragments
 
                                         // A new context on each pass, so every read sees the row
                                         // as the downloader last wrote it, not a cached entity.
-                                        using var dbItem2 = new VKMusicDb.Context();
-                                        var fd = dbItem2.SavedAudioTracks.FirstOrDefault((s) => s.Id == item.IdFull);
-                                        if (fd == null)
+                                        using var pollDb = new VKMusicDb.Context();
+                                        var savedTrack = pollDb.SavedAudioTracks.FirstOrDefault((s) => s.Id == item.IdFull);
+                                        if (savedTrack == null)
                                         {
                                             break;
                                         }
 
-                                        item.SaveState = fd.SaveState;
-                                        item.ContentLength = fd.ContentLength;
-                                        item.AlreadyCachedBytes = fd.AlreadyCachedBytes;
+                                        item.SaveState = savedTrack.SaveState;
+                                        item.ContentLength = savedTrack.ContentLength;
+                                        item.AlreadyCachedBytes = savedTrack.AlreadyCachedBytes;
 
                                         // The progress bar is the one bound most recently for this
                                         // item. It stays null until the row has been shown once.
