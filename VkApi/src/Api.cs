@@ -43,35 +43,32 @@ namespace VkApi
             try
             {
                 {
-                    {
-                        int diff;
-                        int minTime = 90;
-                        while ((diff = (int)(DateTimeOffset.Now.ToUnixTimeMilliseconds() - timeLastRequest)) < minTime)
-                            Task.Delay(minTime - diff).Wait();
-                    }
-                    uriBuilder.Path = uriBuilder.Path;
-                    string query = $"{uriBuilder.Path}{HttpUtility.UrlDecode(uriBuilder.Query)}{Secret}";
-                    MD5CryptoServiceProvider mD5CryptoServiceProvider = new MD5CryptoServiceProvider();
-                    string signature = BitConverter.ToString(mD5CryptoServiceProvider.ComputeHash(Encoding.UTF8.GetBytes(query))).Replace("-", "").ToLower();
-                    var queryString = HttpUtility.ParseQueryString(uriBuilder.Query);
-                    queryString["sig"] = signature;
-                    uriBuilder.Query = queryString.ToString();
-
-                    HttpResponseMessage httpResponseMessage = _httpClient.GetAsync(uriBuilder.Uri).Result;
-                    if (!httpResponseMessage.IsSuccessStatusCode)
-                        throw new Exception(httpResponseMessage.StatusCode.ToString());
-
-                    JObject jResult = JObject.Parse(httpResponseMessage.Content.ReadAsStringAsync().Result);
-                    if (jResult.ContainsKey("error"))
-                    {
-                        if (((JObject)jResult["error"]).ContainsKey("error_code") && ((JObject)jResult["error"])["error_code"].Value<int>() == (int)VkErorrCodes.USER_AUTH_FAILED)
-                            throw new UserAuthFailedException();
-                        throw new Exception(jResult.ToString());
-                    }
-                    if (!jResult.ContainsKey("response"))
-                        throw new Exception("В ответе отсутствует тег 'response'");
-                    return jResult;
+                    int diff;
+                    int minTime = 90;
+                    while ((diff = (int)(DateTimeOffset.Now.ToUnixTimeMilliseconds() - timeLastRequest)) < minTime)
+                        Task.Delay(minTime - diff).Wait();
                 }
+                string query = $"{uriBuilder.Path}{HttpUtility.UrlDecode(uriBuilder.Query)}{Secret}";
+                MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
+                string signature = BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(query))).Replace("-", "").ToLower();
+                var queryString = HttpUtility.ParseQueryString(uriBuilder.Query);
+                queryString["sig"] = signature;
+                uriBuilder.Query = queryString.ToString();
+
+                HttpResponseMessage httpResponseMessage = _httpClient.GetAsync(uriBuilder.Uri).Result;
+                if (!httpResponseMessage.IsSuccessStatusCode)
+                    throw new Exception(httpResponseMessage.StatusCode.ToString());
+
+                JObject jResult = JObject.Parse(httpResponseMessage.Content.ReadAsStringAsync().Result);
+                if (jResult.ContainsKey("error"))
+                {
+                    if (((JObject)jResult["error"]).ContainsKey("error_code") && ((JObject)jResult["error"])["error_code"].Value<int>() == (int)VkErorrCodes.USER_AUTH_FAILED)
+                        throw new UserAuthFailedException();
+                    throw new Exception(jResult.ToString());
+                }
+                if (!jResult.ContainsKey("response"))
+                    throw new Exception("В ответе отсутствует тег 'response'");
+                return jResult;
             }
             catch (Exception ex)
             {
@@ -98,7 +95,7 @@ namespace VkApi
             UriBuilder uriBuilder = new UriBuilder(_uriBuilder.Uri);
             uriBuilder.Path = "/method/execute.getUserInfo";
             var qs = HttpUtility.ParseQueryString(uriBuilder.Query);
-            qs["func_v"] = string.Format(funcV.ToString());
+            qs["func_v"] = funcV.ToString();
             uriBuilder.Query = qs.ToString();
             return ProcessRequest(uriBuilder)["response"] as JObject;
         }

@@ -668,13 +668,6 @@ namespace vkmusic
                 // The played row's position goes into the saved state.
                 playPosition = position;
 
-                if (item.UriIcon != null)
-                {
-                    if (imgCash.ContainsKey(item.UriIcon))
-                    {
-                        var bitmap = imgCash[item.UriIcon];
-                    }
-                }
                 mps.Track = item;
                 mediaController?.GetTransportControls().Play();
                 curPosition = position;

@@ -160,8 +160,6 @@ namespace vkmusic
                 },
                 OnPauseImpl = () =>
                 {
-                    AudioManager am = (AudioManager)GetSystemService(AudioService);
-
                     Mp.PlayWhenReady = false;
                     // Pause can arrive several times in a row, from the noisy broadcast, focus
                     // loss or the media button. The second unregister throws, and that exception

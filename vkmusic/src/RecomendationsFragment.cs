@@ -544,7 +544,7 @@ namespace vkmusic
             base.OnResume();
             var item = ((NavigationView)Activity.FindViewById(Resource.Id.nav_view)).Menu.FindItem(Resource.Id.Recomendation);
             item.SetChecked(true);
-            ((AppCompatActivity)(Activity)).SupportActionBar.TitleFormatted = item.TitleFormatted;
+            ((AppCompatActivity)Activity).SupportActionBar.TitleFormatted = item.TitleFormatted;
         }
 
         public override void OnSaveInstanceState(Bundle outState)
@@ -621,7 +621,7 @@ namespace vkmusic
             }
             public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
             {
-                return OnCreateViewHolderImpl((ViewGroup)parent, (ViewType)viewType);
+                return OnCreateViewHolderImpl(parent, (ViewType)viewType);
             }
             public delegate RecyclerView.ViewHolder DOnCreateViewHolder(ViewGroup parent, ViewType viewType);
         }

@@ -471,12 +471,6 @@ namespace vkmusic.Fragments
 
             // Support menu ckick
             this.HasOptionsMenu = true;
-
-            // Arguments are read but not used.
-            if (savedInstanceState == null)
-            {
-                var args = Arguments;
-            }
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

@@ -27,7 +27,7 @@ namespace vkmusic.helpers
             Paint paint = new Paint();
             Rect rect = new Rect(0, 0, bitmap.Width, bitmap.Height);
             RectF rectF = new RectF(rect);
-            float roundPix = (float)pixels;
+            float roundPix = pixels;
 
             paint.AntiAlias = true;
             canvas.DrawARGB(0, 0, 0, 0);
