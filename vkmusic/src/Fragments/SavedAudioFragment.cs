@@ -339,9 +339,9 @@ namespace vkmusic.Fragments
                 return;
             }
 
-            var count2 = list.Count();
+            var removed = list.Count();
             list.Clear();
-            listAdapter.NotifyItemRangeRemoved(0, count2);
+            listAdapter.NotifyItemRangeRemoved(0, removed);
             curPosition = -1;
             cancelTokenSource = new CancellationTokenSource();
             taskGetAudios = Task.Factory.StartNew(() => LoadAudiosFromCache(cancelTokenSource.Token, true));
